@@ -1,0 +1,15 @@
+namespace ObnoRa.Core.Models;
+
+/// <summary>
+/// Cancelling is a transient state between Processing and Cancelled.
+/// </summary>
+public enum JobPhase
+{
+    Waiting,
+    Processing,
+    Cancelling,
+    NeedsReview,
+    Completed,
+    Failed,
+    Cancelled
+}
