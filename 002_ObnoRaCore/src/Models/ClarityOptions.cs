@@ -6,7 +6,7 @@ namespace ObnoRa.Core.Models;
 /// </summary>
 public sealed record ClarityOptions
 {
-    public ClarityMode Mode { get; init; } = ClarityMode.Natural;
+    public ClarityMode Mode { get; init; } = ClarityMode.General;
     public double NoiseReduction { get; init; } = 0.22;
     public double DetailEnhancement { get; init; } = 0.66;
     public double Contrast { get; init; } = 1.07;

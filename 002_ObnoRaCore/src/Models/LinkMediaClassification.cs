@@ -3,7 +3,7 @@ namespace ObnoRa.Core.Models;
 public sealed record LinkMediaClassification(Uri Url, LinkMediaProvider Provider)
 {
 /// <summary>
-/// Every provider except DirectFile needs the cloud service to resolve the link.
+/// Every provider except DirectHttps needs the cloud service to resolve the link.
 /// </summary>
-public bool RequiresCloudResolution => Provider != LinkMediaProvider.DirectFile;
+public bool RequiresCloudResolution => Provider != LinkMediaProvider.DirectHttps;
 }

@@ -2,16 +2,24 @@ using System.Text.Json;
 
 namespace ObnoRa.Core.Models;
 
+/// <summary>
+/// DeviceLimitReached is a separate state from the trial and premium states.
+/// </summary>
 public enum MembershipAccessState
 {
     Unknown,
+    TrialAvailable,
     TrialActive,
     TrialExpired,
+    TrialUnavailable,
     DeviceLimitReached,
     MembershipRequired,
     Premium
 }
 
+/// <summary>
+/// Plan durations run from one month to three years.
+/// </summary>
 public enum MembershipPlanCode
 {
     OneMonth,
@@ -22,9 +30,10 @@ public enum MembershipPlanCode
 
 public enum PaymentOrderState
 {
-    WaitPay,
+    Pending,
     Paid,
-    Closed
+    Closed,
+    Failed
 }
 
 /// <summary>

@@ -7,7 +7,7 @@ public sealed record RemovalOptions
     /// any resolution.
     /// </summary>
     public NormalizedRect Region { get; init; } = new(0.62, 0.72, 0.30, 0.18);
-    public RemovalMode Mode { get; init; } = RemovalMode.Smart;
+    public RemovalMode Mode { get; init; } = RemovalMode.Balanced;
     public double FeatherPixels { get; init; } = 18;
     public double SamplingOffsetPixels { get; init; } = 6;
 }

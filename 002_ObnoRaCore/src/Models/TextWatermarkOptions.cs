@@ -24,3 +24,19 @@ public sealed record TextWatermarkOptions
         .Replace("{序号}", (itemIndex + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal)
         .Replace("{文件名}", sourceName, StringComparison.Ordinal);
 }
+
+/// <summary>
+/// One of the nine places a single watermark stamp is laid on the canvas.
+/// </summary>
+public enum WatermarkAnchor
+{
+    TopLeft,
+    Top,
+    TopRight,
+    Left,
+    Center,
+    Right,
+    BottomLeft,
+    Bottom,
+    BottomRight
+}

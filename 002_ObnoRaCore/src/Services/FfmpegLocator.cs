@@ -1,3 +1,5 @@
+using ObnoRa.Core.Models;
+
 namespace ObnoRa.Core.Services;
 
 /// <summary>

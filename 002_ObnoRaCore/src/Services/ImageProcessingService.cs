@@ -578,7 +578,9 @@ public sealed class ImageProcessingService
         }
 
         ValidatePixelCount(width, height, options.MaximumOutputPixelCount);
-        image.Resize(width, height, FilterType.Lanczos);
+        // Magick keeps the source proportions unless told otherwise, so the exact size computed
+        // above is passed with IgnoreAspectRatio.
+        image.Resize(new MagickGeometry(width, height) { IgnoreAspectRatio = true }, FilterType.Lanczos);
         if (options.EdgeEnhancement > 0.01)
         {
             image.UnsharpMask(0.8, 0.5, Math.Clamp(options.EdgeEnhancement, 0, 1) * 1.2, 0.02);

@@ -79,7 +79,7 @@ public sealed class WeChatPaymentService
     }
     // Only pending orders are checked, since their QR code is what gets shown; paid or closed
     // orders pass through without an expiry or link check.
-    if (order.Status == PaymentOrderStatus.Pending)
+    if (order.Status == PaymentOrderState.Pending)
     {
       // ExpiresAtMs is Unix epoch milliseconds, so an expiry equal to now already counts as
       // expired.
