@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
         var toolText = item.Tag?.ToString();
         if (Enum.TryParse<ToolId>(toolText, out var toolId))
         {
-            var pageType = toolId == ToolId.SocialMedia
+            var pageType = toolId == ToolId.LinkMediaExtraction
                 ? typeof(LinkMediaPage)
                 : typeof(ToolWorkspacePage);
             NavFrame.Navigate(pageType, toolId);
@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
             SettingsPage => ("设置", "settings"),
             AboutPage => ("关于", "about"),
             AccountPage => ("账户与会员", null),
-            LinkMediaPage => ("链接媒体提取", ToolId.SocialMedia.ToString()),
+            LinkMediaPage => ("链接媒体提取", ToolId.LinkMediaExtraction.ToString()),
             ToolWorkspacePage page => (page.ViewModel.Tool.Title, page.ViewModel.Tool.Id.ToString()),
             _ => ("水铭印", null),
         };

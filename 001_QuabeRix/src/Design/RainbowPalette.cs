@@ -61,10 +61,10 @@ public static class RainbowPalette
     {
         return category switch
         {
-            ToolCategory.Image => "\uE75E",
-            ToolCategory.Video => "\uE83D",
-            ToolCategory.Audio => "\uE895",
-            ToolCategory.Advanced => "\uE771",
+            ToolCategory.RemovalRepair => "\uE75E",
+            ToolCategory.AddProtect => "\uE83D",
+            ToolCategory.ConvertExtract => "\uE895",
+            ToolCategory.SmartCreate => "\uE771",
             _ => "\uE80F"
         };
     }
@@ -76,10 +76,10 @@ public static class RainbowPalette
     {
         return category switch
         {
-            ToolCategory.Image => "Blue",
-            ToolCategory.Video => "Mint",
-            ToolCategory.Audio => "Cyan",
-            ToolCategory.Advanced => "Violet",
+            ToolCategory.RemovalRepair => "Blue",
+            ToolCategory.AddProtect => "Mint",
+            ToolCategory.ConvertExtract => "Cyan",
+            ToolCategory.SmartCreate => "Violet",
             _ => "Blue"
         };
     }

@@ -53,7 +53,7 @@ public sealed partial class AccountPage : Page
     }
 
     private async void SendAuthCodeButton_Click(object sender, RoutedEventArgs e)
-        => await _viewModel.SendCodeAsync(_authMode is AuthMode.Register ? VerificationTarget.Register : VerificationTarget.Login);
+        => await _viewModel.SendCodeAsync(_authMode is AuthMode.Register ? VerificationTarget.Any : VerificationTarget.ExistingUser);
 
     private async void AuthPrimaryButton_Click(object sender, RoutedEventArgs e)
     {

@@ -152,7 +152,7 @@ public sealed partial class HomePage : Page
                 return;
             }
 
-            // The trimmed text is handed over with AutoParse so the parser page starts on it
+            // The trimmed text is handed over with AutoStart so the parser page starts on it
             // immediately.
             var text = (await content.GetTextAsync()).Trim();
             if (string.IsNullOrWhiteSpace(text))
@@ -161,7 +161,7 @@ public sealed partial class HomePage : Page
                 return;
             }
 
-            Frame.Navigate(typeof(LinkMediaPage), new ToolWorkspaceNavigationRequest(ToolId.LinkMediaParser, text, AutoParse: true));
+            Frame.Navigate(typeof(LinkMediaPage), new ToolWorkspaceNavigationRequest(ToolId.LinkMediaExtraction, text, AutoStart: true));
         }
         catch (Exception ex)
         {
@@ -173,7 +173,7 @@ public sealed partial class HomePage : Page
     {
         // LinkMediaParser has its own page. Every other tool shares the workspace page, keyed by
         // the ToolId parameter.
-        var pageType = toolId == ToolId.LinkMediaParser ? typeof(LinkMediaPage) : typeof(ToolWorkspacePage);
+        var pageType = toolId == ToolId.LinkMediaExtraction ? typeof(LinkMediaPage) : typeof(ToolWorkspacePage);
         Frame.Navigate(pageType, toolId);
     }
 

@@ -41,7 +41,7 @@ public sealed partial class ToolWorkspacePage : Page
     {
         // A default workspace exists before any navigation, so the XAML bindings have a context.
         // OnNavigatedTo replaces it when a tool is passed.
-        ViewModel = ((App)Application.Current).Services.GetToolWorkspace(ToolId.ImageManual);
+        ViewModel = ((App)Application.Current).Services.GetToolWorkspace(ToolId.ImageRemoval);
         InitializeComponent();
         DataContext = ViewModel;
         // The handlers are registered with handledEventsToo set to true, so the selection still
@@ -617,10 +617,10 @@ public sealed partial class ToolWorkspacePage : Page
             var suggestedName = Path.GetFileNameWithoutExtension(selected.SuggestedFileName).Trim();
             if (string.IsNullOrWhiteSpace(suggestedName))
             {
-                suggestedName = ViewModel.Tool.Id == ToolId.ImageManual ? "水铭印-图片去水印" :
-                    ViewModel.Tool.Id == ToolId.VideoManual ? "水铭印-视频去水印" :
+                suggestedName = ViewModel.Tool.Id == ToolId.ImageRemoval ? "水铭印-图片去水印" :
+                    ViewModel.Tool.Id == ToolId.VideoRemoval ? "水铭印-视频去水印" :
                     ViewModel.Tool.Id == ToolId.IdPhoto ? "水铭印-证件照" :
-                    ViewModel.Tool.Id == ToolId.TextImage ? "水铭印-文生图" :
+                    ViewModel.Tool.Id == ToolId.TextToImage ? "水铭印-文生图" :
                     "水铭印-" + ViewModel.Tool.Title;
             }
             var commitButtonText = actionTitle + kindTitle;

@@ -88,40 +88,40 @@ public sealed class AccountViewModel : ObservableObject
     public string MembershipSummary => _membership?.State switch
     {
             MembershipAccessState.Premium => $"会员有效至 {FormatDate(_membership.PremiumExpiresAtMs)}",
-            MembershipAccessState.Trial => $"免费体验至 {FormatDate(_membership.TrialExpiresAtMs)}",
+            MembershipAccessState.TrialActive => $"免费体验至 {FormatDate(_membership.TrialExpiresAtMs)}",
             MembershipAccessState.TrialAvailable => "可领取一次 60 分钟免费体验",
             MembershipAccessState.DeviceLimitReached => "已达到设备上限",
-            MembershipAccessState.Expired => "免费体验已结束",
-            MembershipAccessState.TrialAlreadyRedeemed => "此设备不能再次领取体验",
+            MembershipAccessState.TrialExpired => "免费体验已结束",
+            MembershipAccessState.TrialUnavailable => "此设备不能再次领取体验",
             _ => "尚未获取会员状态"
         };
 
     public string MembershipStateTitle => _membership?.State switch
     {
             MembershipAccessState.Premium => "水铭印会员",
-            MembershipAccessState.Trial => "免费体验中",
+            MembershipAccessState.TrialActive => "免费体验中",
             MembershipAccessState.TrialAvailable => "可领取免费体验",
             MembershipAccessState.DeviceLimitReached => "设备数量已达上限",
-            MembershipAccessState.Expired => "体验已结束",
-            MembershipAccessState.TrialAlreadyRedeemed => "需要开通会员",
+            MembershipAccessState.TrialExpired => "体验已结束",
+            MembershipAccessState.TrialUnavailable => "需要开通会员",
             _ => "正在获取会员状态"
         };
 
     public string MembershipStateDetail => _membership?.State switch
     {
             MembershipAccessState.Premium => $"全部会员功能可用，有效期至 {FormatDate(_membership.PremiumExpiresAtMs)}。",
-            MembershipAccessState.Trial => $"当前设备可使用全部功能，体验至 {FormatDate(_membership.TrialExpiresAtMs)}。",
+            MembershipAccessState.TrialActive => $"当前设备可使用全部功能，体验至 {FormatDate(_membership.TrialExpiresAtMs)}。",
             MembershipAccessState.TrialAvailable => "当前账户可领取一次 60 分钟完整功能体验。",
             MembershipAccessState.DeviceLimitReached => $"当前已绑定 {_membership.Devices.Count} 台设备，请先解绑旧设备。",
-            MembershipAccessState.Expired => "免费体验已结束，开通会员后可继续处理图片与视频。",
-            MembershipAccessState.TrialAlreadyRedeemed => "此设备不能重复领取体验，开通会员后即可继续使用。",
+            MembershipAccessState.TrialExpired => "免费体验已结束，开通会员后可继续处理图片与视频。",
+            MembershipAccessState.TrialUnavailable => "此设备不能重复领取体验，开通会员后即可继续使用。",
             _ => "会员状态暂未返回，可以刷新或直接选择下方套餐。"
         };
 
     public string MembershipBadge => _membership?.State switch
     {
             MembershipAccessState.Premium => "会员有效",
-            MembershipAccessState.Trial => "体验中",
+            MembershipAccessState.TrialActive => "体验中",
             MembershipAccessState.TrialAvailable => "可体验",
             _ => "未开通"
         };
@@ -521,8 +521,8 @@ public sealed class HomeViewModel
         Featured =
         [
             new(ToolCatalog.Get(ToolId.TextToImage)),
-            new(ToolCatalog.Get(ToolId.StickerCutout)),
-            new(ToolCatalog.Get(ToolId.VideoWatermarkRemover))
+            new(ToolCatalog.Get(ToolId.IdPhoto)),
+            new(ToolCatalog.Get(ToolId.VideoRemoval))
         ];
 
         // Builds one section for every enum value in declaration order, including categories that
@@ -571,11 +571,11 @@ public sealed class ToolCardViewModel
     public bool HasSubtitle => !string.IsNullOrWhiteSpace(_definition.Subtitle);
     public string Glyph => _definition.Glyph;
     public string Category => ToolCatalog.CategoryTitle(_definition.Category);
-    public string Availability => _definition.Availability == CapabilityAvailability.Local ? "本地处理" : "联网服务";
+    public string Availability => _definition.Availability == CapabilityAvailability.LocalReady ? "本地处理" : "联网服务";
     public string FeaturedTitle => _definition.Id switch
     {
         ToolId.TextToImage => "文字生图片",
-        ToolId.VideoWatermarkRemover => "视频去水印",
+        ToolId.VideoRemoval => "视频去水印",
         _ => _definition.Title
     };
     /// <summary>
@@ -585,8 +585,8 @@ public sealed class ToolCardViewModel
     public string FeaturedDetail => _definition.Id switch
     {
         ToolId.TextToImage => "输入描述，生成想要的画面",
-        ToolId.StickerCutout => "设置尺寸、背景色并导出",
-        ToolId.VideoWatermarkRemover => "选择视频，处理固定水印区域",
+        ToolId.IdPhoto => "设置尺寸、背景色并导出",
+        ToolId.VideoRemoval => "选择视频，处理固定水印区域",
         _ => _definition.Subtitle
     };
     public Brush AccentBrush { get; }

@@ -8,7 +8,7 @@ namespace QuabeRix.ViewModels;
 public sealed class ProcessingJobViewModel : ObservableObject
 {
     private readonly CancellationTokenSource _cancellation = new();
-    private JobPhase _phase = JobPhase.Queued;
+    private JobPhase _phase = JobPhase.Waiting;
     private double _progress;
     private string _message = "等待处理";
 
@@ -26,11 +26,11 @@ public sealed class ProcessingJobViewModel : ObservableObject
     public JobPhase Phase { get => _phase; private set => SetProperty(ref _phase, value); }
     public double Progress { get => _progress; private set => SetProperty(ref _progress, value); }
     public string Message { get => _message; private set => SetProperty(ref _message, value); }
-    public bool CanCancel => Phase is JobPhase.Queued or JobPhase.Running or JobPhase.Saving;
+    public bool CanCancel => Phase is JobPhase.Waiting or JobPhase.Processing or JobPhase.Saving;
 
     public void Start()
     {
-        Phase = JobPhase.Running;
+        Phase = JobPhase.Processing;
         Message = "正在处理";
         // CanCancel is computed from Phase and has no setter, so every method that changes Phase
         // raises its change notice by hand or bindings keep the stale value.
@@ -48,7 +48,7 @@ public sealed class ProcessingJobViewModel : ObservableObject
     {
         // Progress is forced to 1 even if the last report was lower.
         Progress = 1;
-        Phase = JobPhase.Succeeded;
+        Phase = JobPhase.Completed;
         Message = message;
         OnPropertyChanged(nameof(CanCancel));
     }

@@ -113,34 +113,34 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         var modernImageFormats = ImageProcessingService.SupportsOutputFormat(ImageOutputFormat.Heic);
         ImageOutputFormats = toolId switch
         {
-            ToolId.Compress => modernImageFormats
+            ToolId.ImageCompression => modernImageFormats
                 ? ["保留原格式", "JPEG", "HEIC", "PNG"]
                 : ["保留原格式", "JPEG", "PNG"],
-            ToolId.Convert => modernImageFormats ? ["PNG", "JPEG", "HEIC", "GIF"] : ["PNG", "JPEG", "GIF"],
+            ToolId.ImageConversion => modernImageFormats ? ["PNG", "JPEG", "HEIC", "GIF"] : ["PNG", "JPEG", "GIF"],
             _ => modernImageFormats ? ["PNG", "JPEG", "HEIC"] : ["PNG", "JPEG"]
         };
         CanvasRatios = toolId switch
         {
-            ToolId.Gif => ["自动", "1:1", "4:3", "3:4", "16:9", "9:16"],
-            ToolId.PosterTemplate => ["1:1", "4:3", "3:4", "16:9", "9:16", "3:2", "2:3", "5:4", "4:5", "A4 横版", "A4 竖版"],
-            ToolId.StyleTransform => ["原图", "1:1", "4:3", "3:4", "16:9", "9:16", "3:2", "2:3", "5:4", "4:5"],
-            ToolId.Expand => ["1:1", "4:3", "3:4", "16:9", "9:16", "5:4", "4:5"],
+            ToolId.GifComposer => ["自动", "1:1", "4:3", "3:4", "16:9", "9:16"],
+            ToolId.TemplateDesign => ["1:1", "4:3", "3:4", "16:9", "9:16", "3:2", "2:3", "5:4", "4:5", "A4 横版", "A4 竖版"],
+            ToolId.PortraitStyle => ["原图", "1:1", "4:3", "3:4", "16:9", "9:16", "3:2", "2:3", "5:4", "4:5"],
+            ToolId.ImageExpansion => ["1:1", "4:3", "3:4", "16:9", "9:16", "5:4", "4:5"],
             ToolId.TextToImage => ["1:1", "4:3", "3:4", "3:2", "2:3", "5:4", "4:5", "16:9", "9:16", "2:1", "1:2", "21:9", "9:21"],
             _ => ["1:1", "4:3", "3:4", "16:9"]
         };
-        StyleOptions = toolId == ToolId.PosterTemplate
+        StyleOptions = toolId == ToolId.TemplateDesign
             ? ["自然", "清新", "简洁", "明快", "沉静", "商务", "科技", "暖调", "极简", "节日"]
-            : toolId == ToolId.StyleTransform
+            : toolId == ToolId.PortraitStyle
                 ? ["自然", "清新", "明快", "沉静", "暖阳", "冷调", "胶片", "黑白", "电影", "柔光"]
             : ["自然", "简洁", "明快", "沉静"];
         // Tool-specific defaults are applied through the property setters so dependent flags such
         // as ShowsQuality are raised; ResetRecommendedSettings repeats the same choices.
-        if (toolId is ToolId.Watermark or ToolId.Beautify or ToolId.ImageToVideo) OutputFormat = "MP4";
-        if (toolId == ToolId.VideoToAudio) OutputFormat = "FLAC";
-        if (toolId == ToolId.Compress) OutputFormat = "保留原格式";
-        if (toolId == ToolId.Gif) CanvasRatio = "自动";
-        if (toolId == ToolId.StyleTransform) CanvasRatio = "原图";
-        if (toolId == ToolId.ParseLink) StatusMessage = "请粘贴视频分享文案或 HTTPS 直链。";
+        if (toolId is ToolId.VideoRemoval or ToolId.VideoWatermark or ToolId.VideoConversion) OutputFormat = "MP4";
+        if (toolId == ToolId.AudioExtraction) OutputFormat = "FLAC";
+        if (toolId == ToolId.ImageCompression) OutputFormat = "保留原格式";
+        if (toolId == ToolId.GifComposer) CanvasRatio = "自动";
+        if (toolId == ToolId.PortraitStyle) CanvasRatio = "原图";
+        if (toolId == ToolId.LinkMediaExtraction) StatusMessage = "请粘贴视频分享文案或 HTTPS 直链。";
     }
 
     public ToolDefinition Tool { get; }
@@ -497,15 +497,15 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
     public IReadOnlyList<string> CanvasRatios { get; }
     public IReadOnlyList<string> StyleOptions { get; }
 
-    public bool IsLinkTool => Tool.Id == ToolId.ParseLink;
+    public bool IsLinkTool => Tool.Id == ToolId.LinkMediaExtraction;
     public bool IsPromptTool => Tool.Id == ToolId.TextToImage;
     public WorkspaceExportKind ExportKind => Tool.Id switch
     {
-        ToolId.Watermark or ToolId.Beautify or ToolId.ImageToVideo => WorkspaceExportKind.Video,
-        ToolId.VideoToAudio => WorkspaceExportKind.Audio,
-        ToolId.Ocr => WorkspaceExportKind.Text,
-        ToolId.Gif => WorkspaceExportKind.Gif,
-        ToolId.ParseLink => WorkspaceExportKind.Media,
+        ToolId.VideoRemoval or ToolId.VideoWatermark or ToolId.VideoConversion => WorkspaceExportKind.Video,
+        ToolId.AudioExtraction => WorkspaceExportKind.Audio,
+        ToolId.ImageTextRecognition => WorkspaceExportKind.Text,
+        ToolId.GifComposer => WorkspaceExportKind.Gif,
+        ToolId.LinkMediaExtraction => WorkspaceExportKind.Media,
         _ => WorkspaceExportKind.Image
     };
     public string ExportResultName => ExportKind switch
@@ -520,26 +520,26 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
     public string ExportActionTitle => Tool.Id is ToolId.TextToImage or ToolId.IdPhoto
         ? "保存图片"
         : IsLinkTool ? "保存媒体" : "导出" + ExportResultName;
-    public bool IsTemplateTool => Tool.Id == ToolId.PosterTemplate;
+    public bool IsTemplateTool => Tool.Id == ToolId.TemplateDesign;
     public bool NeedsFiles => !IsLinkTool && !IsPromptTool && !IsTemplateTool;
-    public bool ShowsClipboardFileImport => Tool.InputKind is ToolInputKind.Image or ToolInputKind.ImageBatch;
+    public bool ShowsClipboardFileImport => Tool.InputKind is ToolInputKind.Image or ToolInputKind.ImageCollection;
     public string InputActionTitle => Tool.InputKind switch
     {
         ToolInputKind.Image => "选择图片",
-        ToolInputKind.ImageBatch => "选择图片",
+        ToolInputKind.ImageCollection => "选择图片",
         ToolInputKind.Video => "选择视频",
         _ => "选择文件"
     };
     public string InputDropTitle => Tool.InputKind switch
     {
         ToolInputKind.Image => "将图片拖到这里",
-        ToolInputKind.ImageBatch => "将一组图片拖到这里",
+        ToolInputKind.ImageCollection => "将一组图片拖到这里",
         ToolInputKind.Video => "将视频拖到这里",
         _ => "将文件拖到这里"
     };
     public string FileSupportDescription => Tool.InputKind switch
     {
-        ToolInputKind.ImageBatch => SupportsBatch ? "支持常用图片格式，可一次选择多张" : "支持常用图片格式",
+        ToolInputKind.ImageCollection => SupportsBatch ? "支持常用图片格式，可一次选择多张" : "支持常用图片格式",
         ToolInputKind.Video => "支持 MP4、MOV、M4V、MKV 与 WebM",
         _ => "支持 PNG、JPEG、GIF、BMP、TIFF、WebP 与设备可用格式"
     };
@@ -547,25 +547,25 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
     public bool ShowsPreviewCard => !NeedsFiles || HasInputs;
     public string PreviewTitle => Tool.Id switch
     {
-        ToolId.Watermark => "视频预览与水印选区",
+        ToolId.VideoRemoval => "视频预览与水印选区",
         ToolId.TextToImage => "生成图片预览",
         ToolId.IdPhoto => "证件照原图与制作结果",
-        ToolId.Ocr => "原图与识别文本",
-        ToolId.Gif => "GIF 动图预览",
-        ToolId.PosterTemplate => "本地模板海报预览",
-        ToolId.RemoveBackground => "原图与透明主体",
-        ToolId.Expand => "原图与扩展画布",
-        ToolId.Resize => "原始与目标像素尺寸",
-        ToolId.StyleTransform => "原图与本地风格结果",
-        ToolId.VideoToAudio => "媒体导出检查",
+        ToolId.ImageTextRecognition => "原图与识别文本",
+        ToolId.GifComposer => "GIF 动图预览",
+        ToolId.TemplateDesign => "本地模板海报预览",
+        ToolId.SubjectCutout => "原图与透明主体",
+        ToolId.ImageExpansion => "原图与扩展画布",
+        ToolId.ImageUpscale => "原始与目标像素尺寸",
+        ToolId.PortraitStyle => "原图与本地风格结果",
+        ToolId.AudioExtraction => "媒体导出检查",
         _ => "工作画布"
     };
-    public bool ShowsWatermark => Tool.Id is ToolId.ImageWatermark or ToolId.Beautify;
+    public bool ShowsWatermark => Tool.Id is ToolId.ImageWatermark or ToolId.VideoWatermark;
     public bool ShowsWatermarkSpacing => ShowsWatermark && RepeatedWatermark;
-    public bool ShowsRemovalRegion => Tool.Id is ToolId.RemoveWatermark or ToolId.Watermark;
-    public bool ShowsResize => Tool.Id == ToolId.Resize;
-    public bool ShowsImageFormat => Tool.Id is ToolId.RemoveWatermark or ToolId.Clarity or ToolId.Resize
-        or ToolId.Expand or ToolId.ImageWatermark or ToolId.Convert or ToolId.Compress or ToolId.StyleTransform;
+    public bool ShowsRemovalRegion => Tool.Id is ToolId.ImageRemoval or ToolId.VideoRemoval;
+    public bool ShowsResize => Tool.Id == ToolId.ImageUpscale;
+    public bool ShowsImageFormat => Tool.Id is ToolId.ImageRemoval or ToolId.ImageClarity or ToolId.ImageUpscale
+        or ToolId.ImageExpansion or ToolId.ImageWatermark or ToolId.ImageConversion or ToolId.ImageCompression or ToolId.PortraitStyle;
     public bool ShowsQuality
     {
         get
@@ -579,39 +579,39 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         }
     }
     public bool CanPreserveMetadata => !_services.Settings.ForceRemoveImageMetadata;
-    public bool ShowsVideoOptions => Tool.Id is ToolId.Watermark or ToolId.Beautify or ToolId.ImageToVideo;
+    public bool ShowsVideoOptions => Tool.Id is ToolId.VideoRemoval or ToolId.VideoWatermark or ToolId.VideoConversion;
     public bool ShowsOptimizeForNetwork => VideoOutputProfile.StartsWith("MP4", StringComparison.Ordinal);
-    public bool ShowsAudioOptions => Tool.Id == ToolId.VideoToAudio;
-    public bool ShowsOcrOptions => Tool.Id == ToolId.Ocr;
-    public bool ShowsCanvasRatio => Tool.Id is ToolId.Expand or ToolId.Gif or ToolId.PosterTemplate or ToolId.TextToImage or ToolId.StyleTransform;
-    public bool ShowsStyle => Tool.Id is ToolId.PosterTemplate or ToolId.TextToImage or ToolId.StyleTransform;
-    public bool ShowsIntensity => Tool.Id == ToolId.StyleTransform;
-    public bool ShowsClarity => Tool.Id == ToolId.Clarity;
+    public bool ShowsAudioOptions => Tool.Id == ToolId.AudioExtraction;
+    public bool ShowsOcrOptions => Tool.Id == ToolId.ImageTextRecognition;
+    public bool ShowsCanvasRatio => Tool.Id is ToolId.ImageExpansion or ToolId.GifComposer or ToolId.TemplateDesign or ToolId.TextToImage or ToolId.PortraitStyle;
+    public bool ShowsStyle => Tool.Id is ToolId.TemplateDesign or ToolId.TextToImage or ToolId.PortraitStyle;
+    public bool ShowsIntensity => Tool.Id == ToolId.PortraitStyle;
+    public bool ShowsClarity => Tool.Id == ToolId.ImageClarity;
     public bool ShowsMonochromeCleanup => ShowsClarity && ClarityMode is "老照片优化" or "扫描去网纹";
-    public bool ShowsImageRemovalMode => Tool.Id == ToolId.RemoveWatermark;
-    public string RemovalStrengthTitle => Tool.Id == ToolId.Watermark ? "模糊强度" : "内部羽化";
-    public bool ShowsGif => Tool.Id == ToolId.Gif;
+    public bool ShowsImageRemovalMode => Tool.Id == ToolId.ImageRemoval;
+    public string RemovalStrengthTitle => Tool.Id == ToolId.VideoRemoval ? "模糊强度" : "内部羽化";
+    public bool ShowsGif => Tool.Id == ToolId.GifComposer;
     public bool ShowsIdPhoto => Tool.Id == ToolId.IdPhoto;
     public bool ShowsGeneralStartAction => !ShowsIdPhoto;
-    public bool ShowsExpansion => Tool.Id == ToolId.Expand
-        || (Tool.Id == ToolId.StyleTransform && CanvasRatio != "原图");
-    public bool ShowsOcrResult => Tool.Id == ToolId.Ocr;
+    public bool ShowsExpansion => Tool.Id == ToolId.ImageExpansion
+        || (Tool.Id == ToolId.PortraitStyle && CanvasRatio != "原图");
+    public bool ShowsOcrResult => Tool.Id == ToolId.ImageTextRecognition;
     public bool SupportsBatch => Tool.SupportsBatch;
-    public bool ShowsCompressionPresets => Tool.Id == ToolId.Compress && ShowsQuality;
-    public bool ShowsSubjectCutoutInfo => Tool.Id == ToolId.RemoveBackground;
-    public bool IsLocalTool => Tool.Availability == CapabilityAvailability.LocalNow;
+    public bool ShowsCompressionPresets => Tool.Id == ToolId.ImageCompression && ShowsQuality;
+    public bool ShowsSubjectCutoutInfo => Tool.Id == ToolId.SubjectCutout;
+    public bool IsLocalTool => Tool.Availability == CapabilityAvailability.LocalReady;
     public string ParameterSectionTitle => Tool.Id switch
     {
-        ToolId.RemoveWatermark or ToolId.Watermark => "消除参数",
-        ToolId.ImageWatermark or ToolId.Beautify => "标记设置",
-        ToolId.Convert or ToolId.ImageToVideo or ToolId.VideoToAudio or ToolId.Ocr or ToolId.Gif or ToolId.Compress => "转换设置",
+        ToolId.ImageRemoval or ToolId.VideoRemoval => "消除参数",
+        ToolId.ImageWatermark or ToolId.VideoWatermark => "标记设置",
+        ToolId.ImageConversion or ToolId.VideoConversion or ToolId.AudioExtraction or ToolId.ImageTextRecognition or ToolId.GifComposer or ToolId.ImageCompression => "转换设置",
         ToolId.IdPhoto => "证件照设置",
-        ToolId.PosterTemplate or ToolId.TextToImage => "创作设置",
-        ToolId.StyleTransform => "风格设置",
+        ToolId.TemplateDesign or ToolId.TextToImage => "创作设置",
+        ToolId.PortraitStyle => "风格设置",
         _ => "处理设置"
     };
-    public string CanvasRatioTitle => Tool.Id == ToolId.StyleTransform ? "输出比例" : "画布比例";
-    public string StyleTitle => Tool.Id == ToolId.StyleTransform ? "人像风格" : "视觉方向";
+    public string CanvasRatioTitle => Tool.Id == ToolId.PortraitStyle ? "输出比例" : "画布比例";
+    public string StyleTitle => Tool.Id == ToolId.PortraitStyle ? "人像风格" : "视觉方向";
     public string SourcePixelSummary => _sourcePixelSize == null
         ? "导入图片后显示原始像素"
         : $"原图：{_sourcePixelSize.Width} × {_sourcePixelSize.Height} px";
@@ -637,7 +637,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         {
             // Resize checks run only once an input is loaded, so an empty workspace does not show
             // an error before anything is chosen.
-            if (Tool.Id != ToolId.Resize || !HasInputs) return null;
+            if (Tool.Id != ToolId.ImageUpscale || !HasInputs) return null;
             if (ResizeWidth <= 0 || ResizeHeight <= 0) return "目标宽度和高度必须大于 0。";
             if (ResizeWidth > 30000 || ResizeHeight > 30000)
                 return "目标宽度和高度不能超过 30000 像素。";
@@ -703,9 +703,9 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                 var classification = LinkMediaClassifier.FirstClassification(LinkText);
                 var provider = classification.Provider switch
                 {
-                    LinkMediaProvider.DirectMedia => "HTTPS 直链",
+                    LinkMediaProvider.DirectHttps => "HTTPS 直链",
                     LinkMediaProvider.Douyin => "抖音",
-                    LinkMediaProvider.WeChatVideoAccount => "微信视频号",
+                    LinkMediaProvider.WeChatChannels => "微信视频号",
                     LinkMediaProvider.YouTube => "YouTube",
                     LinkMediaProvider.TikTok => "TikTok",
                     LinkMediaProvider.Bilibili => "哔哩哔哩",
@@ -727,21 +727,21 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
 
     public string LocalCapabilityDescription => Tool.Id switch
     {
-        ToolId.RemoveWatermark => "本地框外采样与融合修补；不会恢复被水印覆盖的真实像素。",
-        ToolId.Watermark => "本地 FFmpeg 对固定区域做模糊遮蔽，不会恢复被覆盖内容。",
-        ToolId.RemoveBackground => "在本机识别醒目前景并导出透明 PNG；复杂背景需要授权分割模型。",
-        ToolId.Clarity => "本地多级降噪、去网纹、斑点抑制、褪色校正与细节增强。",
-        ToolId.Resize => "本地 Lanczos 放大或缩小，可增强边缘，但不会生成不存在的 AI 细节。",
-        ToolId.Expand => "镜像延展与三级渐变融合补足比例，原图主体保持原始像素。",
-        ToolId.Beautify or ToolId.ImageWatermark => "支持位置、颜色、旋转、底色、平铺和批量变量。",
-        ToolId.Convert => "批量转换可用格式，并按格式显示真正有效的质量参数。",
-        ToolId.ImageToVideo => "本地 FFmpeg 批量转换容器和编码，可选是否保留音轨。",
-        ToolId.VideoToAudio => "本地批量生成 FLAC 或 WAV，不修改原视频。",
-        ToolId.Ocr => "使用 Windows OCR 本地识别，结果可导出为 TXT、Markdown 或 JSON。",
-        ToolId.Gif => "本地合成 GIF，可调顺序、比例、适配、背景、帧时长、循环和最长边。",
-        ToolId.Compress => "批量重新编码图片，通过格式和质量平衡清晰度与体积。",
-        ToolId.PosterTemplate => "本地排版生成多比例、多视觉方向的 PNG 海报。",
-        ToolId.StyleTransform => "本地应用十种风格，可保留原比例或补足新画布。",
+        ToolId.ImageRemoval => "本地框外采样与融合修补；不会恢复被水印覆盖的真实像素。",
+        ToolId.VideoRemoval => "本地 FFmpeg 对固定区域做模糊遮蔽，不会恢复被覆盖内容。",
+        ToolId.SubjectCutout => "在本机识别醒目前景并导出透明 PNG；复杂背景需要授权分割模型。",
+        ToolId.ImageClarity => "本地多级降噪、去网纹、斑点抑制、褪色校正与细节增强。",
+        ToolId.ImageUpscale => "本地 Lanczos 放大或缩小，可增强边缘，但不会生成不存在的 AI 细节。",
+        ToolId.ImageExpansion => "镜像延展与三级渐变融合补足比例，原图主体保持原始像素。",
+        ToolId.VideoWatermark or ToolId.ImageWatermark => "支持位置、颜色、旋转、底色、平铺和批量变量。",
+        ToolId.ImageConversion => "批量转换可用格式，并按格式显示真正有效的质量参数。",
+        ToolId.VideoConversion => "本地 FFmpeg 批量转换容器和编码，可选是否保留音轨。",
+        ToolId.AudioExtraction => "本地批量生成 FLAC 或 WAV，不修改原视频。",
+        ToolId.ImageTextRecognition => "使用 Windows OCR 本地识别，结果可导出为 TXT、Markdown 或 JSON。",
+        ToolId.GifComposer => "本地合成 GIF，可调顺序、比例、适配、背景、帧时长、循环和最长边。",
+        ToolId.ImageCompression => "批量重新编码图片，通过格式和质量平衡清晰度与体积。",
+        ToolId.TemplateDesign => "本地排版生成多比例、多视觉方向的 PNG 海报。",
+        ToolId.PortraitStyle => "本地应用十种风格，可保留原比例或补足新画布。",
         _ => "该工具在本机处理，原文件保持只读，结果另存为新文件。"
     };
 
@@ -757,7 +757,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
             : IsTemplateTool
                 ? !string.IsNullOrWhiteSpace(TemplateTitle)
                 : (!ShowsWatermark || !string.IsNullOrWhiteSpace(WatermarkText)) && Inputs.Count >
-                  (Tool.Id == ToolId.Gif ? 1 : 0);
+                  (Tool.Id == ToolId.GifComposer ? 1 : 0);
 
     public void AddInputs(IEnumerable<string> paths)
     {
@@ -826,7 +826,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         LinkVerification = "—";
         _referenceImage = null;
         _sourcePixelSize = null;
-        if (Tool.Id == ToolId.Resize)
+        if (Tool.Id == ToolId.ImageUpscale)
         {
             // The fields are zeroed directly to avoid the setters' aspect recalculation; the
             // notifications below refresh the resize state.
@@ -937,13 +937,13 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         // Setting the clarity mode re-applies its preset values, but only if the mode actually
         // changed; otherwise the sliders keep their custom values.
         ClarityMode = "通用清晰";
-        CanvasRatio = Tool.Id == ToolId.Gif ? "自动" : Tool.Id == ToolId.StyleTransform ? "原图" : "1:1";
+        CanvasRatio = Tool.Id == ToolId.GifComposer ? "自动" : Tool.Id == ToolId.PortraitStyle ? "原图" : "1:1";
         Style = "自然";
-        OutputFormat = Tool.Id is ToolId.Watermark or ToolId.Beautify or ToolId.ImageToVideo ? "MP4"
-            : Tool.Id == ToolId.VideoToAudio ? "FLAC" : Tool.Id == ToolId.Compress ? "保留原格式" : "PNG";
+        OutputFormat = Tool.Id is ToolId.VideoRemoval or ToolId.VideoWatermark or ToolId.VideoConversion ? "MP4"
+            : Tool.Id == ToolId.AudioExtraction ? "FLAC" : Tool.Id == ToolId.ImageCompression ? "保留原格式" : "PNG";
         // Resize gets a fresh 2× recommendation from the current source size; with no image loaded
         // this does nothing.
-        if (Tool.Id == ToolId.Resize) ApplyResizeScale(2);
+        if (Tool.Id == ToolId.ImageUpscale) ApplyResizeScale(2);
         StatusMessage = $"已恢复{Tool.Title}的推荐参数；已选素材保持不变。";
         OnPropertyChanged(nameof(CanStart));
         OnPropertyChanged(nameof(ShowsQuality));
@@ -1030,7 +1030,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
             OnPropertyChanged(nameof(NoResults));
             OnPropertyChanged(nameof(ShowsClearWorkspaceAction));
             OnPropertyChanged(nameof(CanClearWorkspace));
-            if (Tool.Id == ToolId.PosterTemplate)
+            if (Tool.Id == ToolId.TemplateDesign)
             {
                 await ProcessTemplateAsync(_activeCancellation.Token);
             }
@@ -1038,11 +1038,11 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
             {
                 await ProcessTextToImageAsync(_activeCancellation.Token);
             }
-            else if (Tool.Id == ToolId.ParseLink)
+            else if (Tool.Id == ToolId.LinkMediaExtraction)
             {
                 await ProcessLinkAsync(_activeCancellation.Token);
             }
-            else if (Tool.Id == ToolId.Gif)
+            else if (Tool.Id == ToolId.GifComposer)
             {
                 await ProcessGifAsync(_activeCancellation.Token);
             }
@@ -1084,7 +1084,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
             }
             // The link tool writes its own detailed outcome message on success, so the generic
             // summary replaces it only when the link run produced nothing.
-            if (Tool.Id != ToolId.ParseLink || Results.Count == 0)
+            if (Tool.Id != ToolId.LinkMediaExtraction || Results.Count == 0)
                 StatusMessage = Results.Count > 0
                     ? $"处理完成：{Results.Count} 个结果等待预览或导出。"
                     : "没有生成可导出的结果，请检查任务队列中的错误。";
@@ -1174,7 +1174,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         });
         switch (Tool.Id)
         {
-            case ToolId.Watermark or ToolId.Beautify or ToolId.ImageToVideo:
+            case ToolId.VideoRemoval or ToolId.VideoWatermark or ToolId.VideoConversion:
                 var output = SelectedVideoOutput();
                 // The extension must match the chosen container, because the staging name is also
                 // the export name.
@@ -1183,14 +1183,14 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                     input, videoPath, BuildVideoOptions(), itemIndex, progress, cancellationToken);
                 AddResult(input, receipt.DestinationPath, LinkMediaKind.Video);
                 break;
-            case ToolId.VideoToAudio:
+            case ToolId.AudioExtraction:
                 var audioFormat = AudioFormat == "WAV" ? AudioOutputFormat.Wav : AudioOutputFormat.Flac;
                 var audioPath = StagingPath(audioFormat == AudioOutputFormat.Wav ? ".wav" : ".flac");
                 var audioReceipt = await _services.Ffmpeg.ExtractAudioAsync(
                     input, audioPath, audioFormat, progress, cancellationToken);
                 AddResult(input, audioReceipt.DestinationPath, LinkMediaKind.Audio);
                 break;
-            case ToolId.Ocr:
+            case ToolId.ImageTextRecognition:
                 var rawText = await _services.Ocr.RecognizeAsync(input, cancellationToken);
                 var text = OcrPreservesParagraphs
                     ? rawText
@@ -1220,10 +1220,10 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                 var photoData = await _services.CloudMediaTools.CreateIdPhotoAsync(
                     input,
                     new IdPhotoOptions(
-                        IdPhotoOutputMode == "透明抠图" ? ObnoRa.Core.Models.IdPhotoOutputMode.Matting : ObnoRa.Core.Models.IdPhotoOutputMode.Postcard,
+                        IdPhotoOutputMode == "透明抠图" ? ObnoRa.Core.Models.IdPhotoOutputMode.Transparent : ObnoRa.Core.Models.IdPhotoOutputMode.Background,
                         SelectedIdPhotoSpec,
-                        IdPhotoBackground switch { "白色" => ObnoRa.Core.Models.IdPhotoBackground.White, "红色" => ObnoRa.Core.Models.IdPhotoBackground.Red, "浅灰" => ObnoRa.Core.Models.IdPhotoBackground.LightGrey, _ => ObnoRa.Core.Models.IdPhotoBackground.Blue },
-                        IdPhotoRenderStyle switch { "上下渐变" => ObnoRa.Core.Models.IdPhotoRenderStyle.TopBottomGradient, "中心渐变" => ObnoRa.Core.Models.IdPhotoRenderStyle.CenterGradient, _ => ObnoRa.Core.Models.IdPhotoRenderStyle.Solid },
+                        IdPhotoBackground switch { "白色" => ObnoRa.Core.Models.IdPhotoBackground.White, "红色" => ObnoRa.Core.Models.IdPhotoBackground.Red, "浅灰" => ObnoRa.Core.Models.IdPhotoBackground.LightGray, _ => ObnoRa.Core.Models.IdPhotoBackground.Blue },
+                        IdPhotoRenderStyle switch { "上下渐变" => ObnoRa.Core.Models.IdPhotoRenderStyle.VerticalGradient, "中心渐变" => ObnoRa.Core.Models.IdPhotoRenderStyle.CenterGradient, _ => ObnoRa.Core.Models.IdPhotoRenderStyle.Solid },
                         int.Parse(IdPhotoDpi, System.Globalization.CultureInfo.InvariantCulture),
                         IdPhotoHd,
                         IdPhotoBeauty),
@@ -1262,7 +1262,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                     {
                         "倒序播放" or "倒序" => GifPlaybackOrder.Reverse,
                         "往返播放" or "往返" => GifPlaybackOrder.PingPong,
-                        _ => GifPlaybackOrder.Sequential
+                        _ => GifPlaybackOrder.Forward
                     },
                     CanvasRatio = ParseGifRatio(CanvasRatio),
                     ContentMode = GifContentMode is "填满裁切" or "填充"
@@ -1540,7 +1540,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         OutputFormat = ParseImageFormat(OutputFormat, inputPath),
         Quality = Quality / 100,
         MetadataPolicy = _services.Settings.ForceRemoveImageMetadata ? MetadataPolicy.RemoveAll
-            : PreservesMetadata ? MetadataPolicy.Preserve : MetadataPolicy.Remove,
+            : PreservesMetadata ? MetadataPolicy.Preserve : MetadataPolicy.RemoveLocation,
         Removal = BuildRemoval(),
         Watermark = BuildWatermark(),
         ResizeWidth = ResizeWidth,
@@ -1591,7 +1591,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         var codec = VideoOutputProfile.Contains("ProRes", StringComparison.Ordinal)
             ? VideoCodec.ProRes422
             : VideoOutputProfile.Contains("HEVC", StringComparison.Ordinal)
-                ? VideoCodec.H265
+                ? VideoCodec.Hevc
                 : VideoCodec.H264;
         return (container, codec);
     }
@@ -1679,7 +1679,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
             _sourcePixelSize = _services.Images.ReadPixelSize(Inputs[0]);
             // A recommended 2× size is filled in only when no target has been set yet, so adding
             // files keeps a size the user already typed.
-            if (Tool.Id == ToolId.Resize && (ResizeWidth <= 0 || ResizeHeight <= 0))
+            if (Tool.Id == ToolId.ImageUpscale && (ResizeWidth <= 0 || ResizeHeight <= 0))
                 ApplyResizeScale(2);
         }
         catch (ProcessingException)
@@ -1790,18 +1790,18 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
     private static GifCanvasRatio ParseGifRatio(string value) => value switch
     {
         "1:1" => GifCanvasRatio.Square,
-        "4:3" => GifCanvasRatio.Landscape4By3,
-        "3:4" => GifCanvasRatio.Portrait3By4,
-        "16:9" => GifCanvasRatio.Landscape16By9,
-        "9:16" => GifCanvasRatio.Portrait9By16,
+        "4:3" => GifCanvasRatio.LandscapeFourThree,
+        "3:4" => GifCanvasRatio.PortraitThreeFour,
+        "16:9" => GifCanvasRatio.LandscapeSixteenNine,
+        "9:16" => GifCanvasRatio.PortraitNineSixteen,
         _ => GifCanvasRatio.Automatic
     };
     private static PortraitStyle ParsePortraitStyle(string value) =>
         Enum.TryParse<PortraitStyle>(value, true, out var style) ? style : value switch
         {
-            "清新" or "简洁" => PortraitStyle.Fresh,
-            "明快" => PortraitStyle.Bright,
-            "沉静" => PortraitStyle.Quiet,
+            "清新" or "简洁" => PortraitStyle.Clean,
+            "明快" => PortraitStyle.Vivid,
+            "沉静" => PortraitStyle.Calm,
             "暖阳" or "暖调" => PortraitStyle.Warm,
             "冷调" => PortraitStyle.Cool,
             "胶片" => PortraitStyle.Film,
@@ -1814,8 +1814,8 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
     private static ObnoRa.Core.Models.ClarityMode ParseClarityMode(string value) => value switch
     {
         "老照片" or "老照片优化" => ObnoRa.Core.Models.ClarityMode.OldPhoto,
-        "扫描去网纹" => ObnoRa.Core.Models.ClarityMode.Scan,
-        "人像细节" => ObnoRa.Core.Models.ClarityMode.Portrait,
+        "扫描去网纹" => ObnoRa.Core.Models.ClarityMode.ScannedPrint,
+        "人像细节" => ObnoRa.Core.Models.ClarityMode.PortraitDetail,
         _ => ObnoRa.Core.Models.ClarityMode.General
     };
 

@@ -7,6 +7,7 @@ public enum JobPhase
 {
     Waiting,
     Processing,
+    Saving,
     Cancelling,
     NeedsReview,
     Completed,

@@ -1,0 +1,2 @@
+// ToolWorkspacePage.xaml.cs imports this namespace; it holds no types of its own yet.
+namespace QuabeRix.Views;
