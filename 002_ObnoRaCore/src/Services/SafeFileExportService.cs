@@ -170,6 +170,19 @@ public sealed class SafeFileExportService
     }
 
     /// <summary>
+    /// A hidden, uniquely named path beside <paramref name="destinationPath"/> (its folder is
+    /// created), so a file written there can be moved into place on the same volume.
+    /// </summary>
+    public static string CreateTemporaryPathBeside(string destinationPath)
+    {
+        string destination = Path.GetFullPath(destinationPath);
+        string directory = Path.GetDirectoryName(destination)
+            ?? throw new ProcessingException("无法确定输出目录。");
+        Directory.CreateDirectory(directory);
+        return Path.Combine(directory, "." + Path.GetFileName(destination) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+    }
+
+    /// <summary>
     /// Other exception types still propagate; only IO and access failures are swallowed.
     /// </summary>
     public static void TryDelete(string? path)
