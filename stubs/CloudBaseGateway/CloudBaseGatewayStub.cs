@@ -20,6 +20,7 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
     private readonly object _gate = new();
     private readonly Dictionary<string, User> _usersByPhone = [];
     private readonly Dictionary<string, (string Phone, string Code)> _challenges = [];
+    private readonly Dictionary<string, string> _lastCodeByPhone = [];
     private readonly Dictionary<string, string> _verificationTokens = [];
     private readonly Dictionary<string, (User User, DateTimeOffset Expires)> _accessTokens = [];
     private readonly Dictionary<string, User> _refreshTokens = [];
@@ -37,7 +38,7 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
     /// <summary>The last code "sent by SMS" to this phone ("+86 138…" form).</summary>
     public string LastCodeSentTo(string phone)
     {
-        lock (_gate) return _challenges.Values.Last(challenge => challenge.Phone == phone).Code;
+        lock (_gate) return _lastCodeByPhone[phone];
     }
 
     public void OfferTrial(string phone) { lock (_gate) _usersByPhone[phone].TrialOffered = true; }
@@ -103,7 +104,7 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
             }
             catch (GatewayError error)
             {
-                return Error(error.Status, error.Code, error.Message);
+                return Error(error.Status, error.Code, error.Detail);
             }
         }
     }
@@ -114,7 +115,7 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
         bool isUser = _usersByPhone.ContainsKey(phone);
         if (Text(body, "target") == "USER" && !isUser) throw new GatewayError(HttpStatusCode.NotFound, "user_not_found");
         string id = Guid.NewGuid().ToString("N");
-        _challenges[id] = (phone, Random.Shared.Next(0, 1_000_000).ToString("D6"));
+        _challenges[id] = (phone, _lastCodeByPhone[phone] = Random.Shared.Next(0, 1_000_000).ToString("D6"));
         return Json(new { verification_id = id, expires_in = 600, is_user = isUser });
     }
 
@@ -170,15 +171,15 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
 
     private HttpResponseMessage SignOut(HttpRequestMessage request)
     {
-        Authenticate(request);
+        var user = Authenticate(request);
         _accessTokens.Remove(request.Headers.Authorization!.Parameter!);
+        EndRefreshTokens(user);
         return Json(new { });
     }
 
     private HttpResponseMessage Reauthenticate(User user)
     {
-        user.SensitiveCode = Random.Shared.Next(0, 1_000_000).ToString("D6");
-        _challenges[Guid.NewGuid().ToString("N")] = (user.Phone, user.SensitiveCode);
+        user.SensitiveCode = _lastCodeByPhone[user.Phone] = Random.Shared.Next(0, 1_000_000).ToString("D6");
         return Json(new { });
     }
 
@@ -203,7 +204,14 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
         RequireSensitiveCode(user, query["verify_code"]);
         _usersByPhone.Remove(user.Phone);
         foreach (var token in _accessTokens.Where(pair => pair.Value.User == user).Select(pair => pair.Key).ToList()) _accessTokens.Remove(token);
+        EndRefreshTokens(user);
         return Json(new { });
+    }
+
+    /// <summary>A saved session of this user can no longer be restored.</summary>
+    private void EndRefreshTokens(User user)
+    {
+        foreach (var (token, owner) in _refreshTokens) if (owner == user) _refreshTokens.Remove(token);
     }
 
     private User Authenticate(HttpRequestMessage request)
@@ -230,23 +238,19 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
 
     private HttpResponseMessage Membership(User user, JsonObject body)
     {
-        string deviceId = Text(body, "p_device_id");
+        string deviceId = Text(body, "p_device_id"), deviceName = Text(body, "p_device_name");
         var now = DateTimeOffset.UtcNow;
         switch (Text(body, "p_action"))
         {
             case "revoke_device":
                 user.Devices.RemoveAll(device => device.Key == Text(body, "p_target_device_key"));
                 break;
-            case "start_trial" when user.TrialOffered && user.TrialStarted is null && BindDevice(user, body):
+            case "start_trial" when user.TrialOffered && user.TrialStarted is null && BindDevice(user, deviceId, deviceName):
                 user.TrialStarted = now;
                 break;
         }
-        bool bound = BindDevice(user, body);
-        string state = !bound ? "deviceLimitReached"
-            : user.PremiumUntil > now ? "premium"
-            : user.TrialStarted is { } started ? (started.AddHours(1) > now ? "trialActive" : "trialExpired")
-            : user.TrialOffered ? "trialAvailable"
-            : "membershipRequired";
+        string state = AccessState(user, deviceId, deviceName);
+        bool bound = state != "deviceLimitReached";
         return Json(new
         {
             ok = true,
@@ -268,36 +272,50 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
         });
     }
 
-    /// <summary>Binds the calling device; false when the account already has three others.</summary>
-    private static bool BindDevice(User user, JsonObject body)
+    /// <summary>The membership state of this user on the calling device, which is bound if there is room.</summary>
+    private static string AccessState(User user, string deviceId, string deviceName)
     {
-        string deviceId = Text(body, "p_device_id");
+        var now = DateTimeOffset.UtcNow;
+        return !BindDevice(user, deviceId, deviceName) ? "deviceLimitReached"
+            : user.PremiumUntil > now ? "premium"
+            : user.TrialStarted is { } started ? (started.AddHours(1) > now ? "trialActive" : "trialExpired")
+            : user.TrialOffered ? "trialAvailable"
+            : "membershipRequired";
+    }
+
+    /// <summary>The paid cloud tools refuse, as the real functions do, unless the membership allows use.</summary>
+    private static void RequireMembership(User user, JsonObject body)
+    {
+        if (AccessState(user, Text(body, "deviceID"), Text(body, "deviceName")) is not ("premium" or "trialActive"))
+            throw new GatewayError(HttpStatusCode.Forbidden, "membership_required");
+    }
+
+    /// <summary>Binds the calling device; false when the account already has three others.</summary>
+    private static bool BindDevice(User user, string deviceId, string deviceName)
+    {
         if (user.Devices.Any(device => device.Key == deviceId)) return true;
         if (user.Devices.Count >= MaxDevices) return false;
-        user.Devices.Add(new Device(deviceId, Text(body, "p_device_name"), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        user.Devices.Add(new Device(deviceId, deviceName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
         return true;
     }
 
     private HttpResponseMessage Payment(User user, JsonObject body)
     {
         Order order;
-        switch (Text(body, "action"))
+        if (Text(body, "action") == "create")
         {
-            case "create":
-                var plan = MembershipPlan.All.FirstOrDefault(item => item.ServerCode == Text(body, "planCode"))
-                    ?? throw new GatewayError(HttpStatusCode.BadRequest, "invalid_plan", "unknown plan");
-                string id = "ORD" + Guid.NewGuid().ToString("N")[..20].ToUpperInvariant();
-                order = new Order(id, user, plan.ServerCode, plan.TotalPriceYuan * 100) { ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(15) };
-                _orders[id] = order;
-                break;
-            case "status" or "close":
-                order = _orders.GetValueOrDefault(Text(body, "orderID")) is { } found && found.User == user
-                    ? found
-                    : throw new GatewayError(HttpStatusCode.NotFound, "order_not_found", "no such order");
-                if (Text(body, "action") == "close" && order.Status == "pending") order.Status = "closed";
-                break;
-            default:
-                throw new GatewayError(HttpStatusCode.BadRequest, "invalid_action", "unknown action");
+            var plan = MembershipPlan.All.Single(item => item.ServerCode == Text(body, "planCode"));
+            string id = "ORD" + Guid.NewGuid().ToString("N")[..20].ToUpperInvariant();
+            order = new Order(id, user, plan.ServerCode, plan.TotalPriceYuan * 100) { ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(15) };
+            _orders[id] = order;
+        }
+        else
+        {
+            // "status" or "close"
+            order = _orders.GetValueOrDefault(Text(body, "orderID")) is { } found && found.User == user
+                ? found
+                : throw new GatewayError(HttpStatusCode.NotFound, "order_not_found", "no such order");
+            if (Text(body, "action") == "close" && order.Status == "pending") order.Status = "closed";
         }
         return Json(new
         {
@@ -315,47 +333,41 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
 
     private HttpResponseMessage MediaTools(User user, JsonObject body)
     {
-        switch (Text(body, "action"))
+        RequireMembership(user, body);
+        if (Text(body, "action") == "resolveShareLink")
         {
-            case "resolveShareLink":
-                return _shareLinks.TryGetValue(Text(body, "shareURL"), out var link)
-                    ? Json(new { ok = true, result = new { mediaURLs = new[] { link.Media.AbsoluteUri }, title = link.Title, coverURL = (string?)null } })
-                    : Json(new { ok = false, error = "media_resolve_failed", message = "无法解析这个分享链接。" });
-            case "createIDPhoto" or "createTransparentIDPhoto":
-                var spec = IdPhotoSpec.All.FirstOrDefault(item => item.Id == body["specID"]?.GetValue<int>())
-                    ?? throw new GatewayError(HttpStatusCode.BadRequest, "invalid_spec", "unknown spec");
-                using (var photo = new MagickImage(Convert.FromBase64String(Text(body, "imageBase64"))))
-                {
-                    // No matting: the flat backdrop, read from the top-left pixel, is keyed out by colour.
-                    photo.Resize(new MagickGeometry((uint)spec.PixelWidth, (uint)spec.PixelHeight) { FillArea = true });
-                    photo.Crop((uint)spec.PixelWidth, (uint)spec.PixelHeight, Gravity.Center);
-                    photo.ResetPage();
-                    photo.Alpha(AlphaOption.Set);
-                    photo.ColorFuzz = new Percentage(12);
-                    using (var pixels = photo.GetPixels()) photo.Transparent(pixels.GetPixel(0, 0).ToColor()!);
-                    using var canvas = new MagickImage(
-                        body["backgroundColor"]?.GetValue<string>() is { } color ? new MagickColor(color) : MagickColors.Transparent,
-                        (uint)spec.PixelWidth, (uint)spec.PixelHeight);
-                    canvas.Composite(photo, CompositeOperator.Over);
-                    canvas.Format = MagickFormat.Png32;
-                    return Json(new
-                    {
-                        ok = true,
-                        result = new { imageBase64 = Convert.ToBase64String(canvas.ToByteArray()), pixelSize = $"{spec.PixelWidth}×{spec.PixelHeight}", specTitle = spec.Title },
-                        quotaRemaining = 9
-                    });
-                }
-            default:
-                return Json(new { ok = false, error = "invalid_action" });
+            return _shareLinks.TryGetValue(Text(body, "shareURL"), out var link)
+                ? Json(new { ok = true, result = new { mediaURLs = new[] { link.Media.AbsoluteUri }, title = link.Title, coverURL = (string?)null } })
+                : Json(new { ok = false, error = "media_resolve_failed", message = "无法解析这个分享链接。" });
         }
+        // "createIDPhoto" or "createTransparentIDPhoto"
+        var spec = IdPhotoSpec.All.Single(item => item.Id == body["specID"]?.GetValue<int>());
+        using var photo = new MagickImage(Convert.FromBase64String(Text(body, "imageBase64")));
+        // No matting: the flat backdrop, read from the top-left pixel, is keyed out by colour.
+        photo.Resize(new MagickGeometry((uint)spec.PixelWidth, (uint)spec.PixelHeight) { FillArea = true });
+        photo.Crop((uint)spec.PixelWidth, (uint)spec.PixelHeight, Gravity.Center);
+        photo.ResetPage();
+        photo.Alpha(AlphaOption.Set);
+        photo.ColorFuzz = new Percentage(12);
+        using (var pixels = photo.GetPixels()) photo.Transparent(pixels.GetPixel(0, 0).ToColor()!);
+        using var canvas = new MagickImage(
+            body["backgroundColor"]?.GetValue<string>() is { } color ? new MagickColor(color) : MagickColors.Transparent,
+            (uint)spec.PixelWidth, (uint)spec.PixelHeight);
+        canvas.Composite(photo, CompositeOperator.Over);
+        canvas.Format = MagickFormat.Png32;
+        return Json(new
+        {
+            ok = true,
+            result = new { imageBase64 = Convert.ToBase64String(canvas.ToByteArray()), pixelSize = $"{spec.PixelWidth}×{spec.PixelHeight}", specTitle = spec.Title }
+        });
     }
 
     private HttpResponseMessage GenerateImage(User user, JsonObject body)
     {
+        RequireMembership(user, body);
         string prompt = Text(body, "prompt").Trim();
         string[] ratio = Text(body, "canvasRatio").Split(':');
-        if (prompt.Length < 2 || ratio.Length != 2 || !int.TryParse(ratio[0], out int w) || !int.TryParse(ratio[1], out int h) || w <= 0 || h <= 0)
-            throw new GatewayError(HttpStatusCode.BadRequest, "invalid_prompt", "prompt or canvas ratio is invalid");
+        int w = int.Parse(ratio[0]), h = int.Parse(ratio[1]);
         uint width = (uint)(w >= h ? 1024 : 1024 * w / h), height = (uint)(h >= w ? 1024 : 1024 * h / w);
         MagickImage image;
         if (body["referenceImageDataURI"]?.GetValue<string>() is { } dataUri)
@@ -379,8 +391,7 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
             return Json(new
             {
                 ok = true,
-                generation = new { imageURL = url, expiresAtMs = DateTimeOffset.UtcNow.AddHours(24).ToUnixTimeMilliseconds(), size = $"{width}*{height}" },
-                quotaRemaining = 9
+                generation = new { imageURL = url, expiresAtMs = DateTimeOffset.UtcNow.AddHours(24).ToUnixTimeMilliseconds(), size = $"{width}*{height}" }
             });
         }
     }
@@ -392,13 +403,15 @@ public sealed class CloudBaseGatewayStub : HttpMessageHandler
     private static HttpResponseMessage Json(object value, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json") };
 
-    private static HttpResponseMessage Error(HttpStatusCode status, string code, string message) =>
+    private static HttpResponseMessage Error(HttpStatusCode status, string code, string? message) =>
         Json(new { error = code, message }, status);
 
-    private sealed class GatewayError(HttpStatusCode status, string code, string? message = null) : Exception(message ?? code)
+    /// <summary>An error answer; without a detail the client shows its own text for the code or status.</summary>
+    private sealed class GatewayError(HttpStatusCode status, string code, string? detail = null) : Exception(detail ?? code)
     {
         public HttpStatusCode Status { get; } = status;
         public string Code { get; } = code;
+        public string? Detail { get; } = detail;
     }
 
     private sealed class User(string subject, string phone, string username, string password)

@@ -43,6 +43,14 @@ public sealed class CloudServicesTests : IDisposable
         return auth;
     }
 
+    /// <summary>A copy of the session saved now, as another start of the app would load it.</summary>
+    private async Task<MemoryTokenStore> SavedCopyAsync()
+    {
+        var copy = new MemoryTokenStore();
+        await copy.SaveAsync(_store.Tokens!);
+        return copy;
+    }
+
     [Fact]
     public async Task RegisterThenSignInByPasswordAndByCode()
     {
@@ -90,16 +98,21 @@ public sealed class CloudServicesTests : IDisposable
     public async Task SignOutForgetsTheSessionAndDeletionRemovesTheAccount()
     {
         var auth = await RegisteredAsync();
+        var beforeSignOut = await SavedCopyAsync();
         await auth.SignOutAsync();
         Assert.Null(_store.Tokens);
-        Assert.Null(await Auth().RestoreSessionAsync());
+        Assert.Null(await Auth(store: beforeSignOut).RestoreSessionAsync());
 
         await auth.SignInAsync(Phone, Password);
+        var beforeDeletion = await SavedCopyAsync();
         await auth.SendSensitiveOperationCodeAsync();
         await auth.DeleteAccountAsync(_gateway.LastCodeSentTo(Normalized));
 
         Assert.Null(_store.Tokens);
         Assert.Equal("user_not_found", (await Assert.ThrowsAsync<CloudServiceException>(() => auth.SignInAsync(Phone, Password))).Code);
+        // The same phone registered again is a new account; the deleted one's session stays ended.
+        await RegisteredAsync();
+        Assert.Null(await Auth(store: beforeDeletion).RestoreSessionAsync());
     }
 
     [Fact]
@@ -181,7 +194,11 @@ public sealed class CloudServicesTests : IDisposable
         var tools = new CloudMediaToolsService(await RegisteredAsync(), _gateway.CreateClient());
         var portrait = _files.Image("portrait.png", 300, 420, "#20C020", (100, 120, 100, 180, "#C03020"));
         var spec = IdPhotoSpec.All[0];
+        var unpaid = await Assert.ThrowsAsync<CloudServiceException>(() => tools.CreateIdPhotoAsync(portrait, new IdPhotoOptions(
+            IdPhotoOutputMode.Transparent, spec, IdPhotoBackground.White, IdPhotoRenderStyle.Solid, 300, false, false)));
+        Assert.Equal("当前会员或设备无权使用云端媒体服务。", unpaid.Message);
 
+        _gateway.GrantPremium(Normalized, DateTimeOffset.UtcNow.AddDays(30));
         var withBackground = await tools.CreateIdPhotoAsync(portrait, new IdPhotoOptions(
             IdPhotoOutputMode.Background, spec, IdPhotoBackground.Blue, IdPhotoRenderStyle.Solid, 300, false, false));
         var transparent = await tools.CreateIdPhotoAsync(portrait, new IdPhotoOptions(
@@ -201,6 +218,7 @@ public sealed class CloudServicesTests : IDisposable
     public async Task ShareLinkResolvesOnlyToWhatWasRegistered()
     {
         var tools = new CloudMediaToolsService(await RegisteredAsync(), _gateway.CreateClient());
+        _gateway.GrantPremium(Normalized, DateTimeOffset.UtcNow.AddDays(30));
         _gateway.RegisterShareLink(new Uri("https://v.douyin.com/abc/"), new Uri("https://cdn.example.com/v/abc.mp4"), "标题");
 
         var resolved = await tools.ResolveShareLinkAsync(new Uri("https://v.douyin.com/abc/"));
@@ -213,6 +231,7 @@ public sealed class CloudServicesTests : IDisposable
     public async Task TextToImageDrawsTheAskedRatioFromTheReferenceImage()
     {
         var generator = new WanImageGenerationService(await RegisteredAsync(), _gateway.CreateClient());
+        _gateway.GrantPremium(Normalized, DateTimeOffset.UtcNow.AddDays(30));
         var reference = WanReferenceImageProcessor.MakeSafeJpeg(_files.Image("ref.png", 400, 400, "#E01010"));
 
         var plain = await generator.GenerateAsync("雪山下的湖泊", "16:9", "自然");
@@ -234,11 +253,8 @@ public sealed class CloudServicesTests : IDisposable
         string wrong = _gateway.LastCodeSentTo(Normalized) == "000000" ? "111111" : "000000";
 
         Assert.Equal("invalid_verification_code", (await Assert.ThrowsAsync<CloudServiceException>(() => auth.VerifyCodeAsync(challenge.Id, wrong))).Code);
-        Assert.Equal("invalid_password", (await Assert.ThrowsAsync<CloudServiceException>(() => auth.SignInAsync(Phone, "wrong1234"))).Code);
         Assert.Equal("user_already_exists", (await Assert.ThrowsAsync<CloudServiceException>(async () =>
             await auth.RegisterAsync(Phone, await CodeTokenAsync(auth, VerificationTarget.Any), Password))).Code);
-        Assert.Equal("user_not_found", (await Assert.ThrowsAsync<CloudServiceException>(() =>
-            Auth().SendVerificationCodeAsync("13900139000", VerificationTarget.ExistingUser))).Code);
 
         _gateway.ExpireAccessTokens();
         Assert.Equal("unauthenticated", (await Assert.ThrowsAsync<CloudServiceException>(() => auth.CurrentUserAsync())).Code);

@@ -41,13 +41,6 @@ public sealed class FfmpegMediaServiceTests : IDisposable
         return left.Compare(right, ErrorMetric.RootMeanSquared);
     }
 
-    private sealed class ListProgress : IProgress<double>
-    {
-        public List<double> Values { get; } = [];
-        public Action? OnReport { get; init; }
-        public void Report(double value) { Values.Add(value); OnReport?.Invoke(); }
-    }
-
     [Fact]
     public async Task ProbeReadsStreamsAndNativePreviewFitness()
     {
@@ -64,18 +57,18 @@ public sealed class FfmpegMediaServiceTests : IDisposable
     public async Task VideoRemovalBlursOnlyTheRegion()
     {
         var input = MakeVideo("in.mp4");
-        var progress = new ListProgress();
+        var progress = new List<double>();
         var receipt = await _service.ProcessVideoAsync(input, _files.PathOf("out.mp4"), new VideoProcessOptions
         {
             ToolId = ToolId.VideoRemoval,
             Removal = new RemovalOptions { Region = new NormalizedRect(0.5, 0.5, 0.5, 0.5), FeatherPixels = 8 }
-        }, progress: progress);
+        }, progress: new SynchronousProgress<double>(progress.Add));
 
         using var before = FirstFrame(input);
         using var after = FirstFrame(receipt.DestinationPath);
         Assert.True(Difference(before, after, 90, 70, 60, 40) > 0.05);
         Assert.True(Difference(before, after, 0, 0, 70, 50) < 0.03);
-        Assert.Equal(1, progress.Values[^1]);
+        Assert.Equal(1, progress[^1]);
     }
 
     [Fact]
@@ -176,10 +169,9 @@ public sealed class FfmpegMediaServiceTests : IDisposable
 
         var longer = MakeVideo("long.mp4", "testsrc=size=640x480:rate=25", seconds: 20, audio: false);
         using var cancellation = new CancellationTokenSource();
-        var progress = new ListProgress { OnReport = cancellation.Cancel };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _service.ProcessVideoAsync(longer, _files.PathOf("z.mov"),
             new VideoProcessOptions { ToolId = ToolId.VideoConversion, Container = VideoContainer.Mov, Codec = VideoCodec.Hevc },
-            progress: progress, cancellationToken: cancellation.Token));
+            progress: new SynchronousProgress<double>(_ => cancellation.Cancel()), cancellationToken: cancellation.Token));
 
         Assert.Equal(["long.mp4", "note.mp4", "silent.mp4"], Directory.GetFiles(_files.Root).Select(Path.GetFileName).Order());
     }

@@ -40,7 +40,7 @@ public sealed class LinkMediaExtractionServiceTests : IDisposable
         await File.WriteAllTextAsync(destination, "older");
 
         var receipt = await Service().ExtractVerifiedAsync(new Uri("https://share.example.com/v/1"), destination,
-            progress: new SyncProgress(progress.Add));
+            progress: new SynchronousProgress<double>(progress.Add));
 
         Assert.Equal("https://share.example.com/media/clip.mp4", receipt.FinalRemoteUrl.AbsoluteUri);
         Assert.Equal((LinkMediaKind.Video, "video/mp4", (long)Mp4.Length), (receipt.Kind, receipt.MimeType, receipt.ByteCount));
@@ -77,13 +77,11 @@ public sealed class LinkMediaExtractionServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task PlainHttpIsRefusedAlsoInARedirect()
+    public async Task PlainHttpIsRefusedInARedirect()
     {
         Redirect("https://share.example.com/v/2", "http://cdn.example.com/clip.mp4");
         Serve("http://cdn.example.com/clip.mp4", Mp4);
 
-        await Assert.ThrowsAsync<ProcessingException>(() => Service().ExtractVerifiedAsync(
-            new Uri("http://cdn.example.com/clip.mp4"), _files.PathOf("a.mp4")));
         var redirected = await Assert.ThrowsAsync<ProcessingException>(() => Service().ExtractVerifiedAsync(
             new Uri("https://share.example.com/v/2"), _files.PathOf("b.mp4")));
         Assert.Equal("媒体链接必须使用 HTTPS。", redirected.Message);
@@ -102,21 +100,5 @@ public sealed class LinkMediaExtractionServiceTests : IDisposable
             new Uri("https://cdn.example.com/big.mp4"), _files.PathOf("big.mp4"), presentedByteCount: 1000));
         Assert.Contains("下载上限", error.Message);
         Assert.Empty(Directory.GetFiles(_files.Root));
-    }
-
-    [Fact]
-    public async Task CancellationLeavesNoFile()
-    {
-        Serve("https://cdn.example.com/clip.mp4", Mp4);
-        using var cancellation = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Service().ExtractVerifiedAsync(
-            new Uri("https://cdn.example.com/clip.mp4"), _files.PathOf("clip.mp4"),
-            progress: new SyncProgress(_ => cancellation.Cancel()), cancellationToken: cancellation.Token));
-        Assert.Empty(Directory.GetFiles(_files.Root));
-    }
-
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
     }
 }

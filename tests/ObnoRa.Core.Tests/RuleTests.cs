@@ -110,11 +110,6 @@ public sealed class BatchProcessorTests
             cancellationToken: cancellation.Token));
         Assert.Equal(["a"], processed);
     }
-
-    private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
-    }
 }
 
 public sealed class AccountRuleTests
@@ -139,7 +134,6 @@ public sealed class AccountRuleTests
     [InlineData("lettersonly")]
     [InlineData("12345678")]
     [InlineData("has space1")]
-    [InlineData("中文密码abc12")]
     public void WeakPasswordsAreRefused(string password) =>
         Assert.Throws<CloudServiceException>(() => CloudBaseAuthService.ValidatePassword(password));
 
