@@ -13,12 +13,13 @@ public sealed class FfmpegMediaServiceTests : IDisposable
     public void Dispose() => _files.Dispose();
 
     /// <summary>Makes a small test video with FFmpeg's own sources.</summary>
-    private string MakeVideo(string name, string video = "testsrc=size=160x120:rate=10", double seconds = 1, bool audio = true)
+    private string MakeVideo(string name, string video = "testsrc=size=160x120:rate=10", double seconds = 1, bool audio = true,
+        string pixelFormat = "yuv420p")
     {
         var path = _files.PathOf(name);
         List<string> arguments = ["-v", "error", "-y", "-f", "lavfi", "-i", $"{video}:duration={seconds}"];
         if (audio) arguments.AddRange(["-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:a", "aac"]);
-        arguments.AddRange(["-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", path]);
+        arguments.AddRange(["-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", pixelFormat, path]);
         using var process = Process.Start(new ProcessStartInfo(new FfmpegLocator().ResolveFfmpeg(), arguments))!;
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
@@ -91,7 +92,8 @@ public sealed class FfmpegMediaServiceTests : IDisposable
     [Fact]
     public async Task ConversionHonoursContainerCodecAudioAndFastStart()
     {
-        var input = MakeVideo("in.mp4");
+        // An odd size, which H.264 and HEVC in 4:2:0 cannot hold, comes out rounded down to even.
+        var input = MakeVideo("in.mp4", "testsrc=size=161x121:rate=10", pixelFormat: "yuv444p");
 
         var mov = await _service.ProcessVideoAsync(input, _files.PathOf("out.mov"), new VideoProcessOptions
         {
@@ -104,10 +106,10 @@ public sealed class FfmpegMediaServiceTests : IDisposable
 
         var movProbe = await _service.ProbeAsync(mov.DestinationPath);
         Assert.Contains("mov", movProbe.FormatName);
-        Assert.Equal("hevc", movProbe.VideoCodecName);
+        Assert.Equal(("hevc", 160, 120), (movProbe.VideoCodecName, movProbe.Width, movProbe.Height));
         Assert.True(movProbe.HasAudio);
         var mp4Probe = await _service.ProbeAsync(silent.DestinationPath);
-        Assert.Equal("h264", mp4Probe.VideoCodecName);
+        Assert.Equal(("h264", 160, 120), (mp4Probe.VideoCodecName, mp4Probe.Width, mp4Probe.Height));
         Assert.False(mp4Probe.HasAudio);
         var bytes = await File.ReadAllBytesAsync(silent.DestinationPath);
         var text = System.Text.Encoding.Latin1.GetString(bytes);

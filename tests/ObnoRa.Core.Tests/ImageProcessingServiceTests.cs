@@ -75,11 +75,22 @@ public sealed class ImageProcessingServiceTests : IDisposable
     [Fact]
     public void ExpansionWidensTheCanvasToTheTargetRatio()
     {
-        var source = _files.Image("wide.png", 40, 20, "#CC8844");
-        var result = _service.Process(source, new ImageProcessOptions { ToolId = ToolId.ImageExpansion, TargetAspectRatio = 1.0 });
+        var source = _files.Image("wide.png", 40, 20, "#CC8844", (0, 0, 40, 4, "#2040A0"));
+        ImageProcessResult Expand(double blendExtent) => _service.Process(source, new ImageProcessOptions
+        {
+            ToolId = ToolId.ImageExpansion, TargetAspectRatio = 1.0, ExpansionBlendExtent = blendExtent
+        });
+        var result = Expand(0.72);
 
         Assert.Equal((40, 40), (result.PixelWidth, result.PixelHeight));
         Assert.True(TestFiles.PixelAt(result.Data, 20, 2).A > 200);
+        // The blend reaches into the margin only as far as asked; the original stays as it was.
+        using var seamOnly = new MagickImage(Expand(0).Data);
+        using var wholeMargin = new MagickImage(Expand(1).Data);
+        using (var top0 = seamOnly.CloneArea(0, 0, 40, 10))
+        using (var top1 = wholeMargin.CloneArea(0, 0, 40, 10)) Assert.True(top0.Compare(top1, ErrorMetric.RootMeanSquared) > 0.01);
+        using (var centre0 = seamOnly.CloneArea(0, 10, 40, 20))
+        using (var centre1 = wholeMargin.CloneArea(0, 10, 40, 20)) Assert.Equal(0, centre0.Compare(centre1, ErrorMetric.RootMeanSquared));
     }
 
     [Fact]
@@ -100,13 +111,26 @@ public sealed class ImageProcessingServiceTests : IDisposable
     }
 
     [Fact]
-    public void ConversionWritesTheChosenFormat()
+    public void ConversionWritesTheChosenFormatWithoutTheLocation()
     {
-        var source = _files.Image("photo.png", 32, 32, "#4080C0");
+        var source = _files.PathOf("photo.jpg");
+        using (var photo = new MagickImage(new MagickColor("#4080C0"), 32, 32))
+        {
+            var exif = new ExifProfile();
+            exif.SetValue(ExifTag.Make, "Canon");
+            exif.SetValue(ExifTag.GPSLatitude, [new Rational(31, 1), new Rational(14, 1), new Rational(0, 1)]);
+            exif.SetValue(ExifTag.GPSLongitude, [new Rational(121, 1), new Rational(28, 1), new Rational(0, 1)]);
+            photo.SetProfile(exif);
+            photo.Write(source);
+        }
         var result = _service.Process(source, new ImageProcessOptions { ToolId = ToolId.ImageConversion, OutputFormat = ImageOutputFormat.Jpeg });
 
         Assert.Equal("jpg", result.FileExtension);
         Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, result.Data[..3]);
+        var kept = new MagickImage(result.Data).GetExifProfile()!;
+        Assert.Equal("Canon", kept.GetValue(ExifTag.Make)?.Value);
+        Assert.Null(kept.GetValue(ExifTag.GPSLatitude));
+        Assert.Null(kept.GetValue(ExifTag.GPSLongitude));
     }
 
     [Fact]
@@ -158,6 +182,16 @@ public sealed class ImageProcessingServiceTests : IDisposable
             Assert.Equal(frames[0].Width, frame.Width);
             Assert.Equal(frame.Width, frame.Height);
         });
+        // The second, narrower frame's transparent bars do not show the red first frame.
+        using (var pixels = frames[1].GetPixels()) Assert.Equal(0, pixels.GetPixel(2, (int)frames[1].Height / 2).ToColor()!.A);
+
+        var filled = _service.ComposeGif([first, second], new GifCompositionOptions
+        {
+            ContentMode = GifContentMode.Fill, CanvasRatio = GifCanvasRatio.PortraitNineSixteen, MaximumPixelDimension = 64
+        });
+        using var filledFrames = new MagickImageCollection(filled.Data);
+        Assert.All(filledFrames, frame =>
+            Assert.Equal(((uint)filled.PixelWidth, (uint)filled.PixelHeight, 0, 0), (frame.Width, frame.Height, frame.Page.X, frame.Page.Y)));
     }
 
     [Fact]

@@ -169,6 +169,9 @@ public sealed class ImageProcessingService
                 // An AnimationIterations of 0 means loop forever in GIF. Negative counts are
                 // clamped to 0.
                 frame.AnimationIterations = checked((uint)Math.Max(0, options.LoopCount));
+                // Each frame clears to the background before the next, so a transparent bar never
+                // shows an earlier frame's pixels.
+                frame.GifDisposeMethod = GifDisposeMethod.Background;
                 animation.Add(frame);
             }
 
@@ -653,6 +656,36 @@ public sealed class ImageProcessingService
             textureSource.Composite(detail, CompositeOperator.Over);
         }
 
+        // ExpansionBlendExtent is how far into the margin the sharp mirrored copy fades into the
+        // blurred fill, as a share of the margin: 0 meets the blur at the seam, 1 fades across it all.
+        double reach = Math.Clamp(options.ExpansionBlendExtent, 0, 1) * Math.Max(left, top);
+        if (reach >= 1)
+        {
+            // A copy on a new canvas, not a clone: pixels written into a clone of expanded came out wrong.
+            using MagickImage seam = new(MagickColors.Transparent, width, height);
+            seam.Composite(expanded, CompositeOperator.Copy);
+            using (IPixelCollection<byte> pixels = seam.GetPixels())
+            {
+                int channels = checked((int)pixels.Channels);
+                int alpha = checked((int)pixels.GetChannelIndex(PixelChannel.Alpha)!.Value);
+                int right = left + checked((int)image.Width) - 1;
+                int bottom = top + checked((int)image.Height) - 1;
+                for (int y = 0; y < height; y++)
+                {
+                    byte[] row = pixels.GetArea(0, y, width, 1)!;
+                    for (int x = 0; x < width; x++)
+                    {
+                        int distance = Math.Max(Math.Max(left - x, x - right), Math.Max(top - y, y - bottom));
+                        row[x * channels + alpha] = (byte)Math.Round(row[x * channels + alpha] * Math.Clamp(1 - distance / reach, 0, 1));
+                    }
+
+                    pixels.SetArea(0, y, width, 1, row);
+                }
+            }
+
+            textureSource.Composite(seam, CompositeOperator.Over);
+        }
+
         // The sharp original is composited last, so only the filled margins stay blurred.
         textureSource.Composite(image, left, top, CompositeOperator.Over);
         // Re-reading from PNG replaces the image's pixels and size in place, because callers hold
@@ -726,8 +759,8 @@ public sealed class ImageProcessingService
     {
         if (metadataPolicy == MetadataPolicy.RemoveAll)
         {
-            // Strip removes all profiles and comments. RemoveLocation only removes the GPS profile
-            // and the GPS latitude and longitude artifacts.
+            // Strip removes all profiles and comments. RemoveLocation only removes the GPS profile,
+            // the GPS latitude and longitude artifacts and the GPS tags inside the EXIF profile.
             image.Strip();
         }
         else if (metadataPolicy == MetadataPolicy.RemoveLocation)
@@ -735,6 +768,14 @@ public sealed class ImageProcessingService
             image.RemoveProfile("gps");
             image.RemoveArtifact("exif:GPSLatitude");
             image.RemoveArtifact("exif:GPSLongitude");
+            // ImageMagick keeps the GPS values inside the EXIF profile; writing it back without its
+            // GPS part keeps the rest of the EXIF. The profile is re-encoded only once its values
+            // have been read, so they are read first.
+            if (image.GetExifProfile() is { Values.Count: > 0 } exif)
+            {
+                exif.AllowedIfds = ExifIfds.Ifd0 | ExifIfds.Exif;
+                image.SetProfile(exif);
+            }
         }
 
         switch (format)
@@ -795,6 +836,8 @@ public sealed class ImageProcessingService
             // In Fill mode the frame is resized to cover the canvas and then centre-cropped. In
             // other modes it fits inside the canvas and Extent pads it with the background colour.
             frame.Crop(canvasWidth, canvasHeight, Gravity.Center);
+            // The crop keeps the resized page geometry; reset, the frame is exactly the canvas.
+            frame.ResetPage();
         }
 
         frame.BackgroundColor = background;
