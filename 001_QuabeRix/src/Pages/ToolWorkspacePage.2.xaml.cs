@@ -535,6 +535,21 @@ public sealed partial class ToolWorkspacePage : Page
         }
     }
 
+    private async void ExportAllButton_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            // A cancelled folder dialog returns null, and nothing is written.
+            var folder = await new FolderPicker(App.MainWindow.AppWindow.Id).PickSingleFolderAsync();
+            if (folder is null) return;
+            await ViewModel.ExportAllAsync(folder.Path);
+        }
+        catch (Exception exception)
+        {
+            await ShowMessageAsync(exception.Message);
+        }
+    }
+
     private async Task SaveSelectedResultAsync()
     {
         try

@@ -1026,6 +1026,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                     SafeFileExportService.TryDelete(result.PreviewPath);
             }
             Results.Clear();
+            OcrText = string.Empty;
             OnPropertyChanged(nameof(HasResults));
             OnPropertyChanged(nameof(NoResults));
             OnPropertyChanged(nameof(ShowsClearWorkspaceAction));
