@@ -27,8 +27,14 @@ public sealed class CloudServicesTests : IDisposable
 
     private sealed record Device(string DeviceId, string DeviceName) : IDeviceIdentityProvider;
 
-    private CloudBaseAuthService Auth(string device = "a", ITokenStore? store = null) =>
-        new(store ?? _store, new Device(CloudDeviceIdentity.FromPlatformSeed(device), "PC-" + device), _gateway.CreateClient());
+    private sealed class OfflineHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            throw new HttpRequestException("offline");
+    }
+
+    private CloudBaseAuthService Auth(string device = "a", ITokenStore? store = null, HttpClient? client = null) =>
+        new(store ?? _store, new Device(CloudDeviceIdentity.FromPlatformSeed(device), "PC-" + device), client ?? _gateway.CreateClient());
 
     private async Task<string> CodeTokenAsync(CloudBaseAuthService auth, VerificationTarget target)
     {
@@ -71,6 +77,10 @@ public sealed class CloudServicesTests : IDisposable
         Assert.Equal(subject, (await Auth().RestoreSessionAsync())!.Subject);
 
         _gateway.ExpireAccessTokens();
+        Assert.Equal(subject, (await Auth().RestoreSessionAsync())!.Subject);
+
+        // A start while offline begins signed out but keeps the session for the next start.
+        Assert.Null(await Auth(client: new HttpClient(new OfflineHandler())).RestoreSessionAsync());
         Assert.Equal(subject, (await Auth().RestoreSessionAsync())!.Subject);
 
         _gateway.AccessTokenLifetimeSeconds = 30;

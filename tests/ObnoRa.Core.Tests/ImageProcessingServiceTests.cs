@@ -28,6 +28,15 @@ public sealed class ImageProcessingServiceTests : IDisposable
         Assert.True(Distance(TestFiles.PixelAt(result.Data, 50, 50), gray) < 30);
         Assert.Equal(gray, TestFiles.PixelAt(result.Data, 5, 5));
         Assert.NotNull(result.RemovalReport);
+
+        // A box spanning the full height is filled from its left and right sides alone.
+        var bar = _files.Image("bar.png", 100, 100, "#808080", (40, 0, 20, 100, "#FFFFFF"));
+        var strip = _service.Process(bar, new ImageProcessOptions
+        {
+            ToolId = ToolId.ImageRemoval,
+            Removal = new RemovalOptions { Region = new NormalizedRect(0.38, 0, 0.24, 1), FeatherPixels = 2 }
+        });
+        Assert.True(Distance(TestFiles.PixelAt(strip.Data, 50, 50), gray) < 30);
     }
 
     [Fact]

@@ -236,10 +236,14 @@ public sealed class CloudBaseAuthService : IAuthContextProvider
             }
             catch (Exception refreshFailure) when (refreshFailure is HttpRequestException or CloudServiceException)
             {
-                // If the refresh also fails, the saved session is discarded so the next start
-                // begins signed out.
+                // If the server refuses the refresh too, the saved session is discarded so the next
+                // start begins signed out. When it cannot be reached or fails (HTTP 5xx), the saved
+                // session is kept for the next start.
                 _tokens = null;
-                await _tokenStore.RemoveAsync(cancellationToken).ConfigureAwait(false);
+                if (refreshFailure is CloudServiceException { Code: var code } && !code.StartsWith("http_5", StringComparison.Ordinal))
+                {
+                    await _tokenStore.RemoveAsync(cancellationToken).ConfigureAwait(false);
+                }
                 return null;
             }
         }

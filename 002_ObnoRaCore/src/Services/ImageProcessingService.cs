@@ -151,8 +151,9 @@ public sealed class ImageProcessingService
             MagickImage frame = new(sourcePath);
             // GIF frames use a fixed pixel limit of 160 million instead of a caller option. The
             // output canvas is capped separately at 4096 px on its long side.
-            Normalize(frame, 160_000_000);
+            // The frame joins the collection first, so it is disposed with it if Normalize throws.
             originals.Add(frame);
+            Normalize(frame, 160_000_000);
         }
 
         (uint canvasWidth, uint canvasHeight) = GifCanvasSize(originals, options);
@@ -238,9 +239,9 @@ public sealed class ImageProcessingService
 
         uint shortSide = Math.Min(image.Width, image.Height);
         // The font size is about 4.5% of the short side times the user's scale. It is kept between
-        // 10 pt and 40% of the short side. For example, a 2000 px short side at scale 1 gives 90
-        // pt.
-        double fontSize = Math.Clamp(shortSide * 0.045 * options.FontScale, 10, shortSide * 0.4);
+        // 10 pt and 40% of the short side (under a 25 px short side, 40% is both bounds). For
+        // example, a 2000 px short side at scale 1 gives 90 pt.
+        double fontSize = Math.Clamp(shortSide * 0.045 * options.FontScale, Math.Min(10, shortSide * 0.4), shortSide * 0.4);
         using MagickImage stamp = CreateTextStamp(text, fontSize, options);
         if (Math.Abs(options.RotationDegrees) > 0.01)
         {
@@ -395,13 +396,16 @@ public sealed class ImageProcessingService
             {
                 double horizontal = x1 == x0 ? 0.5 : (double)(x - x0) / (x1 - x0);
                 // When one side is missing, that axis uses the other side's colour for both ends.
-                // The result is constant along the axis rather than a gradient.
-                Pixel leftEstimate = left >= 0 ? ReadPixel(source, width, left, y) : ReadPixel(source, width, right, y);
+                // The result is constant along the axis rather than a gradient. When both sides are
+                // missing (the box spans the image), that axis takes the other axis's estimate.
+                Pixel leftEstimate = left >= 0 ? ReadPixel(source, width, left, y) : right >= 0 ? ReadPixel(source, width, right, y) : default;
                 Pixel rightEstimate = right >= 0 ? ReadPixel(source, width, right, y) : leftEstimate;
-                Pixel topEstimate = top >= 0 ? ReadPixel(source, width, x, top) : ReadPixel(source, width, x, bottom);
+                Pixel topEstimate = top >= 0 ? ReadPixel(source, width, x, top) : bottom >= 0 ? ReadPixel(source, width, x, bottom) : default;
                 Pixel bottomEstimate = bottom >= 0 ? ReadPixel(source, width, x, bottom) : topEstimate;
                 Pixel horizontalEstimate = Pixel.Lerp(leftEstimate, rightEstimate, horizontal);
                 Pixel verticalEstimate = Pixel.Lerp(topEstimate, bottomEstimate, vertical);
+                if (left < 0 && right < 0) horizontalEstimate = verticalEstimate;
+                if (top < 0 && bottom < 0) verticalEstimate = horizontalEstimate;
 
                 Pixel repaired = options.Mode switch
                 {
