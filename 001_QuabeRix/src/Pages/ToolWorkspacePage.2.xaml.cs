@@ -337,8 +337,12 @@ public sealed partial class ToolWorkspacePage : Page
                 var path = WindowsAppDataPaths.CreateCacheFilePath(WindowsAppDataPaths.ClipboardDirectory, "clipboard", ".png");
                 var folder = await StorageFolder.GetFolderFromPathAsync(WindowsAppDataPaths.ClipboardDirectory);
                 var file = await folder.CreateFileAsync(Path.GetFileName(path), CreationCollisionOption.ReplaceExisting);
-                using var outputStream = await file.OpenAsync(FileAccessMode.ReadWrite);
-                await RandomAccessStream.CopyAsync(sourceStream, outputStream);
+                // The copy is flushed and the file closed before the tool reads it.
+                using (var outputStream = await file.OpenAsync(FileAccessMode.ReadWrite))
+                {
+                    await RandomAccessStream.CopyAsync(sourceStream, outputStream);
+                    await outputStream.FlushAsync();
+                }
                 if (ViewModel.IsPromptTool)
                 {
                     await ViewModel.SetReferenceImageAsync(file.Path);

@@ -339,7 +339,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                 var height = Math.Max(1, (int)Math.Round(value * (_sourcePixelSize.Height / (double)_sourcePixelSize.Width)));
                 // The backing field is set directly so this does not re-enter the ResizeHeight
                 // setter and recompute the width from the rounded height.
-                SetProperty(ref _resizeHeight, height);
+                SetProperty(ref _resizeHeight, height, nameof(ResizeHeight));
             }
             NotifyResizeStateChanged();
         }
@@ -356,7 +356,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                 var width = Math.Max(1, (int)Math.Round(value * (_sourcePixelSize.Width / (double)_sourcePixelSize.Height)));
                 // The backing field is set directly for the same reason, so the two setters never
                 // ping-pong through rounding.
-                SetProperty(ref _resizeWidth, width);
+                SetProperty(ref _resizeWidth, width, nameof(ResizeWidth));
             }
             NotifyResizeStateChanged();
         }
@@ -373,7 +373,7 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
                 // Turning the lock back on makes the width authoritative and recomputes the height
                 // from it.
                 var height = Math.Max(1, (int)Math.Round(ResizeWidth * (_sourcePixelSize.Height / (double)_sourcePixelSize.Width)));
-                SetProperty(ref _resizeHeight, height);
+                SetProperty(ref _resizeHeight, height, nameof(ResizeHeight));
             }
             NotifyResizeStateChanged();
         }
@@ -830,8 +830,8 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         {
             // The fields are zeroed directly to avoid the setters' aspect recalculation; the
             // notifications below refresh the resize state.
-            SetProperty(ref _resizeWidth, 0);
-            SetProperty(ref _resizeHeight, 0);
+            SetProperty(ref _resizeWidth, 0, nameof(ResizeWidth));
+            SetProperty(ref _resizeHeight, 0, nameof(ResizeHeight));
         }
         OnPropertyChanged(nameof(HasReferenceImage));
         OnPropertyChanged(nameof(ReferenceImageSummary));
@@ -991,9 +991,9 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         var boundedScale = Math.Min(scale,
             Math.Sqrt(80_000_000d / _sourcePixelSize.PixelCount));
         SetProperty(ref _resizeWidth,
-            Math.Max(1, (int)Math.Round(_sourcePixelSize.Width * boundedScale)));
+            Math.Max(1, (int)Math.Round(_sourcePixelSize.Width * boundedScale)), nameof(ResizeWidth));
         SetProperty(ref _resizeHeight,
-            Math.Max(1, (int)Math.Round(_sourcePixelSize.Height * boundedScale)));
+            Math.Max(1, (int)Math.Round(_sourcePixelSize.Height * boundedScale)), nameof(ResizeHeight));
         NotifyResizeStateChanged();
     }
 
