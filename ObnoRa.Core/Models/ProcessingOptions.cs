@@ -1,5 +1,3 @@
-using ObnoRa.Core.Contracts;
-
 namespace ObnoRa.Core.Models;
 
 /// <summary>

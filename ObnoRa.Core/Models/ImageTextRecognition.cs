@@ -1,1 +1,0 @@
-namespace ObnoRa.Core.Models;

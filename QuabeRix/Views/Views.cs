@@ -1,2 +1,0 @@
-// ToolWorkspacePage.xaml.cs imports this namespace; it holds no types of its own yet.
-namespace QuabeRix.Views;
