@@ -14,13 +14,13 @@ public static class AccountDisplayFormatter
             return "账户与会员";
         }
         // 取数字序列的末 11 位作为号码，只显示前 3 位和后 4 位
-        string value2 = profile.PhoneNumber ?? profile.Username ?? profile.Subject;
-        string digits = new(value2.Where(char.IsAsciiDigit).ToArray());
+        string value = profile.PhoneNumber ?? profile.Username ?? profile.Subject;
+        string digits = new(value.Where(char.IsAsciiDigit).ToArray());
         if (digits.Length >= 11)
         {
             string tail = digits[^11..];
             return $"{tail[..3]}····{tail[^4..]}";
         }
-        return value2.Length <= 14 ? value2 : value2[..6] + "…" + value2[^4..];
+        return value.Length <= 14 ? value : value[..6] + "…" + value[^4..];
     }
 }

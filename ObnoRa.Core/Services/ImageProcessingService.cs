@@ -453,7 +453,7 @@ public sealed class ImageProcessingService
 
         List<Pixel> border = new((width + height) * 2);
         // The border is sampled sparsely on large images. For example, a 3000x2000 image uses
-        // every 3rd border pixel, which keeps the sort-based median affordable.
+        // every 3rd border pixel, which keeps the sorting behind the trimmed mean affordable.
         int step = Math.Max(1, Math.Min(width, height) / 600);
         for (int x = 0; x < width; x += step)
         {
@@ -1058,7 +1058,7 @@ public sealed class ImageProcessingService
         rgba[offset + 3] = pixel.Alpha;
     }
 
-    internal static byte ChannelMedian(IEnumerable<byte> values)
+    internal static byte ChannelTrimmedMean(IEnumerable<byte> values)
     {
         byte[] ordered = values.OrderBy(static value => value).ToArray();
         // With 10 or more values, the top and bottom 10% are trimmed before averaging. This limits
@@ -1077,10 +1077,10 @@ public sealed class ImageProcessingService
         }
 
         return new(
-            ChannelMedian(pixels.Select(static p => p.Red)),
-            ChannelMedian(pixels.Select(static p => p.Green)),
-            ChannelMedian(pixels.Select(static p => p.Blue)),
-            ChannelMedian(pixels.Select(static p => p.Alpha)));
+            ChannelTrimmedMean(pixels.Select(static p => p.Red)),
+            ChannelTrimmedMean(pixels.Select(static p => p.Green)),
+            ChannelTrimmedMean(pixels.Select(static p => p.Blue)),
+            ChannelTrimmedMean(pixels.Select(static p => p.Alpha)));
     }
 
     private static double EdgeVariation(byte[] rgba, int width, int firstEdge, int secondEdge, int start, int end, bool verticalEdges)

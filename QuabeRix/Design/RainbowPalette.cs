@@ -30,8 +30,7 @@ public static class RainbowPalette
     {
         var source = GetColor(accent);
         // Alpha 34 of 255 is about 13% opacity, so Blue becomes (34, 64, 117, 240).
-        var alpha = (byte)34;
-        return new SolidColorBrush(Color.FromArgb(alpha, source.R, source.G, source.B));
+        return new SolidColorBrush(Color.FromArgb(34, source.R, source.G, source.B));
     }
 
     public static SolidColorBrush Border(string accent)

@@ -38,8 +38,8 @@ public sealed partial class HomePage : Page
         var mediumHero = e.NewSize.Width < 820;
         PlaceHeroAction(
             ParseVideoHeroButton,
-            compactHero ? 0 : 0,
-            compactHero ? 0 : 0,
+            0,
+            0,
             compactHero ? 3 : 1);
         PlaceHeroAction(
             PasteLinkHeroButton,
@@ -171,7 +171,7 @@ public sealed partial class HomePage : Page
 
     private void NavigateToTool(ToolId toolId)
     {
-        // LinkMediaParser has its own page. Every other tool shares the workspace page, keyed by
+        // LinkMediaExtraction has its own page. Every other tool shares the workspace page, keyed by
         // the ToolId parameter.
         var pageType = toolId == ToolId.LinkMediaExtraction ? typeof(LinkMediaPage) : typeof(ToolWorkspacePage);
         Frame.Navigate(pageType, toolId);

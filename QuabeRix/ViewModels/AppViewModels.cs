@@ -579,7 +579,7 @@ public sealed class ToolCardViewModel
         _ => _definition.Title
     };
     /// <summary>
-    /// StickerCutout gets its own detail text but keeps its normal title, because FeaturedTitle has
+    /// IdPhoto gets its own detail text but keeps its normal title, because FeaturedTitle has
     /// no case for it.
     /// </summary>
     public string FeaturedDetail => _definition.Id switch

@@ -110,14 +110,14 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
         _services = services;
         // HEIC is offered only when the image service reports it can write that format on this
         // device.
-        var modernImageFormats = ImageProcessingService.SupportsOutputFormat(ImageOutputFormat.Heic);
+        var supportsHeic = ImageProcessingService.SupportsOutputFormat(ImageOutputFormat.Heic);
         ImageOutputFormats = toolId switch
         {
-            ToolId.ImageCompression => modernImageFormats
+            ToolId.ImageCompression => supportsHeic
                 ? ["保留原格式", "JPEG", "HEIC", "PNG"]
                 : ["保留原格式", "JPEG", "PNG"],
-            ToolId.ImageConversion => modernImageFormats ? ["PNG", "JPEG", "HEIC", "GIF"] : ["PNG", "JPEG", "GIF"],
-            _ => modernImageFormats ? ["PNG", "JPEG", "HEIC"] : ["PNG", "JPEG"]
+            ToolId.ImageConversion => supportsHeic ? ["PNG", "JPEG", "HEIC", "GIF"] : ["PNG", "JPEG", "GIF"],
+            _ => supportsHeic ? ["PNG", "JPEG", "HEIC"] : ["PNG", "JPEG"]
         };
         CanvasRatios = toolId switch
         {
@@ -952,16 +952,16 @@ public sealed class ToolWorkspaceViewModel : ObservableObject
 
     public void ApplyRemovalPreset(string placement)
     {
-        var placement_values = placement switch
+        var region = placement switch
         {
             "顶部" => (18d, 8d, 64d, 18d),
             "居中" => (25d, 39d, 50d, 22d),
             _ => (18d, 74d, 64d, 18d)
         };
-        RegionX = placement_values.Item1;
-        RegionY = placement_values.Item2;
-        RegionWidth = placement_values.Item3;
-        RegionHeight = placement_values.Item4;
+        RegionX = region.Item1;
+        RegionY = region.Item2;
+        RegionWidth = region.Item3;
+        RegionHeight = region.Item4;
         StatusMessage = $"已将处理区域移动到画面{placement}，可继续精确调整百分比。";
     }
 
