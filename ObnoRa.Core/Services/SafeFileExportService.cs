@@ -77,12 +77,7 @@ public sealed class SafeFileExportService
         CancellationToken cancellationToken = default)
     {
         string destination = GetAvailablePath(requestedPath, out bool renamed);
-        string directory = Path.GetDirectoryName(destination)
-            ?? throw new ProcessingException("无法确定输出目录。");
-        Directory.CreateDirectory(directory);
-        string temporary = Path.Combine(
-            directory,
-            "." + Path.GetFileName(destination) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        string temporary = CreateTemporaryPathBeside(destination);
 
         try
         {
